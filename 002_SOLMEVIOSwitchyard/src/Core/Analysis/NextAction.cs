@@ -1,0 +1,11 @@
+namespace SOLMEVIO.Switchyard.Core.Analysis;
+
+/// <summary>
+/// Member order may be relied on for ordering or storage.
+/// </summary>
+public enum NextAction
+{
+    Republish,
+    RebuildWithSolution,
+    RebuildAndDeploy,
+}
