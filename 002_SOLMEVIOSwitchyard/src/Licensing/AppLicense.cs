@@ -677,15 +677,15 @@ public static class AppLicense
                     : null;
 
             return new LicenseDetails(
-                AppName: Optional(pdoc.RootElement, "appName") ?? ProductKey,
-                CustomerEmail: Optional(pdoc.RootElement, "customerEmail"),
+                Application: Optional(pdoc.RootElement, "appName") ?? ProductKey,
+                LicensedTo: Optional(pdoc.RootElement, "customerEmail"),
                 Customer: Optional(pdoc.RootElement, "customer"),
-                LicenseType: licenseType,
-                LicenseIssuedUtc: Unix(pdoc.RootElement, "issuedUtc"),
-                LicenseExpiresUtc: Unix(pdoc.RootElement, "expUtc"),
-                ComputerName: Environment.MachineName,
+                Type: licenseType,
+                Issued: Unix(pdoc.RootElement, "issuedUtc"),
+                Expires: Unix(pdoc.RootElement, "expUtc"),
+                Computer: Environment.MachineName,
                 AppVersion: typeof(AppLicense).Assembly.GetName().Version?.ToString(3) ?? "",
-                LicenseStatus: StatusText());
+                Status: StatusText());
         }
         catch
         {

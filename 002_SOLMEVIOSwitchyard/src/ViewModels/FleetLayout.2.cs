@@ -115,7 +115,7 @@ public static class FleetLayout
             {
                 var n = g.Get(cols[c][r]);
                 placed.Add(new FleetNode(n.Id, n.Id, n.Kind, TierOf(n), c, r,
-                    marks.Get(n.Id), n.VersionState != PackageVersionState.None && n.Kind != NodeKind.InSolutionLibrary));
+                    marks.Get(n.Id), n.VersionState != VersionState.Ok && n.Kind != NodeKind.InSolutionLibrary));
             }
 
         // Columns are matched to byTier by index, which works only because cols was built from

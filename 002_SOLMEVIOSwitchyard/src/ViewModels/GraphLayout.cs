@@ -109,12 +109,12 @@ public static class GraphLayout
         {
             // The edge is marked as a project edge if any of the parallel edges to this target is
             // a project reference. Neighbours had collapsed those parallel edges to one id.
-            edges.Add(new LayoutEdge(From: sel.Id, To: d, Project: g.DependenciesOf(sel.Id).Any(e => e.Via == GraphEdgeKind.ProjectReference && string.Equals(e.To, d, StringComparison.OrdinalIgnoreCase))));
+            edges.Add(new LayoutEdge(From: sel.Id, To: d, Project: g.DependenciesOf(sel.Id).Any(e => e.Via == DependencyVia.Project && string.Equals(e.To, d, StringComparison.OrdinalIgnoreCase))));
         }
 
         foreach (string u in dependents)
         {
-            edges.Add(new LayoutEdge(From: u, To: sel.Id, Project: g.DependentsOf(sel.Id).Any(e => e.Via == GraphEdgeKind.ProjectReference && string.Equals(e.From, u, StringComparison.OrdinalIgnoreCase))));
+            edges.Add(new LayoutEdge(From: u, To: sel.Id, Project: g.DependentsOf(sel.Id).Any(e => e.Via == DependencyVia.Project && string.Equals(e.From, u, StringComparison.OrdinalIgnoreCase))));
         }
 
         return new GraphLayoutResult

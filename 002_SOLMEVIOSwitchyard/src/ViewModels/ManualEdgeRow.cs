@@ -1,6 +1,5 @@
 using SOLMEVIO.Switchyard.Core.Graph;
 using SOLMEVIO.Switchyard.Core.Settings;
-using SOLMEVIO.Switchyard.Core.Vault;
 
 namespace SOLMEVIO.Switchyard.ViewModels;
 

@@ -57,9 +57,9 @@ public static class TabBadges
 
         if (status is not null)
         {
-            // Excluded projects and projects already Current are left out of the count of repos
+            // Excluded projects and projects already Ok are left out of the count of repos
             // needing work.
-            int needing = status.Projects.Count(p => p.State != ProjectState.Current && !p.Excluded);
+            int needing = status.Projects.Count(p => p.State != StatusState.Ok && !p.Excluded);
             badges["needs"] = new TabBadge(N(needing), needing > 0 ? BadgeTone.Attention : BadgeTone.Normal);
         }
 

@@ -1,18 +1,5 @@
 namespace SOLMEVIO.Switchyard.ViewModels;
 
-public enum BadgeTone
-{
-    Neutral,
-    Warn,
-    Bad,
-}
-
-public enum BannerLevel
-{
-    Info,
-    Warning,
-}
-
 /// <summary>
 /// How a node is highlighted in the fleet view.
 /// </summary>

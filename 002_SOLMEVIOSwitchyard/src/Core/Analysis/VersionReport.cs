@@ -9,9 +9,10 @@ namespace SOLMEVIO.Switchyard.Core.Analysis;
 public sealed record VersionProblem(string NodeId, NodeKind Kind, VersionProblemKind Problem, string Detail, int Dependents);
 
 /// <summary>
-/// A floor carries the evidence behind Value plus every pin applying to the node.
+/// A floor carries the evidence behind Value plus every pin applying to the node. Value is null
+/// when no consumer pins a keyed version.
 /// </summary>
-public sealed record VersionFloor(string NodeId, string Value, IReadOnlyList<string> Evidence, IReadOnlyList<PinInfo> Pins, IReadOnlyList<string> DateStyle);
+public sealed record VersionFloor(string NodeId, string? Value, IReadOnlyList<string> Evidence, IReadOnlyList<PinInfo> Pins, IReadOnlyList<string> DateStyle);
 
 public sealed record PinInfo(string By, string Pin);
 

@@ -173,14 +173,14 @@ public static class GraphBuilder
 
             // Package outranks Shared: a packable project referenced by path is still a Package.
             var kind = pkg ? NodeKind.Package
-                     : consumed.Contains(id) ? NodeKind.Shared
-                     : NodeKind.Leaf;
+                     : consumed.Contains(id) ? NodeKind.InSolutionLibrary
+                     : NodeKind.App;
 
             // A version is Missing only when no element exists; a placeholder like 0.0.0 is told
             // apart from a real number.
             var versionState = p.Version is null ? VersionState.Missing
                              : PlaceholderVersion.IsMatch(p.Version.Value) ? VersionState.Placeholder
-                             : VersionState.Concrete;
+                             : VersionState.Ok;
 
             string? packageId = null;
             if (pkg)

@@ -148,7 +148,7 @@ public static class SecretScanner
             files.Add((file, projDir));
         // Every kind other than a plain application project also gets its repository's top-level
         // files scanned.
-        if (node.Kind != NodeKind.Project)
+        if (node.Kind != NodeKind.App)
         {
             // Also catch a secret in the top-level files of the library's repository folder, when that
             // folder is not the project folder itself.
