@@ -77,6 +77,79 @@ public static class CliApp
         """;
 
     /// <summary>
+    /// Parses the arguments, runs the command and returns its exit code. Expected failures print
+    /// their message on stderr and map to the exit codes above; nothing else is caught.
+    /// </summary>
+    public static int Run(string[] args, TextWriter stdout, TextWriter stderr, CliServices services)
+    {
+        // Read by the license refusal in the catch below.
+        bool json = false;
+        int projectCount = 0;
+        try
+        {
+            var o = CliOptions.Parse(args);
+            json = o.Json;
+            if (o.ShowVersion) { stdout.WriteLine($"{AppInfo.CliName} {typeof(CliApp).Assembly.GetName().Version?.ToString(3)}"); return Ok; }
+            if (o.Help || o.Command is null) { stdout.WriteLine(HelpText); return Ok; }
+            // license and auth need no workspace, so they run without a root folder.
+            if (o.Command == "license") return LicenseCommand(o, services, stdout, stderr);
+            if (o.Command == "auth") return Auth(o, services, stdout, stderr);
+
+            // The command is picked before the workspace loads, so a bad command line is refused
+            // without a scan.
+            Func<Workspace, int> command = o.Command switch
+            {
+                "scan" => ws => { Scan(ws, o, stdout); return Ok; },
+                "impact" when o.Positional.Count == 0 => throw new UsageException("Usage: switchyard-cli impact <project>"),
+                "impact" => ws => { Impact(ws, o, stdout); return Ok; },
+                "order" => ws => { Order(ws, o, stdout); return Ok; },
+                "versions" => ws => { Versions(ws, o, stdout); return Ok; },
+                "unused" => ws => { Unused(ws, o, stdout); return Ok; },
+                "status" => ws => { StatusCommand(ws, o, services, stdout, stderr); return Ok; },
+                "api" => ws => { ApiCommand(ws, o, stdout); return Ok; },
+                "secrets" => ws => SecretsCommand(ws, o, stdout),
+                _ => throw new UsageException($"Unknown command {o.Command}. Try --help.")
+            };
+
+            var settings = o.BuildSettings();
+            services.Revalidate().GetAwaiter().GetResult();
+            var workspace = Workspace.Load(settings);
+            if (workspace.RootsScanned == 0)
+            {
+                stderr.WriteLine("None of the root folders exists: " + string.Join(", ", settings.Roots));
+                return Failed;
+            }
+            // The cap is checked after the scan, because the project count is known only then.
+            projectCount = workspace.Graph.Nodes.Count;
+            var decision = services.License.Check(projectCount);
+            if (!decision.Allowed) throw new Core.Licensing.LicenseLimitException(decision.Message);
+            return command(workspace);
+        }
+        catch (UsageException e) { stderr.WriteLine(e.Message); return Usage; }
+        catch (ProjectLookupException e) { stderr.WriteLine(e.Message); return NotFound; }
+        catch (Core.Licensing.LicenseLimitException e)
+        {
+            // With --json the refusal is the only thing on stdout, so scripts can read it.
+            if (json)
+                stdout.WriteLine(System.Text.Json.JsonSerializer.Serialize(new
+                {
+                    error = "license_limit",
+                    message = e.Message,
+                    projectCount,
+                    projectLimit = Core.Licensing.LicenseLimits.CapFor(services.License.Tier)
+                }, Core.Json.Options));
+            else
+                stderr.WriteLine(e.Message);
+            return LicenseLimit;
+        }
+        catch (Exception e) when (e is InvalidDataException or IOException or UnauthorizedAccessException)
+        {
+            stderr.WriteLine(e.Message);
+            return Failed;
+        }
+    }
+
+    /// <summary>
     /// Writes the API reference. Markdown files are written unless the run is --json without --out.
     /// In that case stdout carries only the JSON, and its markdown field is an empty list.
     /// </summary>
@@ -194,11 +267,11 @@ public static class CliApp
     /// <summary>
     /// Any kind other than package or in-solution, App included, prints as "app".
     /// </summary>
-    private static string KindText(NodeKind k) => k switch { NodeKind.NugetPackage => "package", NodeKind.InSolution => "in-solution", _ => "app" };
+    private static string KindText(NodeKind k) => k switch { NodeKind.Package => "package", NodeKind.InSolutionLibrary => "in-solution", _ => "app" };
     /// <summary>
     /// The default arm covers every action not named here as "rebuild &amp; deploy".
     /// </summary>
-    private static string ActionText(NextAction a) => a switch { NextAction.Republish => "republish (cascades)", NextAction.Rebuild => "rebuilds with its solution", _ => "rebuild & deploy" };
+    private static string ActionText(NextAction a) => a switch { NextAction.Republish => "republish (cascades)", NextAction.RebuildWithSolution => "rebuilds with its solution", _ => "rebuild & deploy" };
 
     /// <summary>
     /// Writes a blank line before each heading to separate sections in plain text.
@@ -216,9 +289,9 @@ public static class CliApp
                 roots = ws.Settings.Roots,
                 counts = new
                 {
-                    packages = g.Nodes.Count(n => n.Kind == NodeKind.NugetPackage),
+                    packages = g.Nodes.Count(n => n.Kind == NodeKind.Package),
                     apps = g.Nodes.Count(n => n.Kind == NodeKind.App),
-                    inSolution = g.Nodes.Count(n => n.Kind == NodeKind.InSolution)
+                    inSolution = g.Nodes.Count(n => n.Kind == NodeKind.InSolutionLibrary)
                 },
                 nodes = g.Nodes,
                 edges = g.Edges,
@@ -227,18 +300,18 @@ public static class CliApp
             return;
         }
 
-        w.WriteLine($"Nodes: {g.Nodes.Count}  (packages {g.Nodes.Count(n => n.Kind == NodeKind.NugetPackage)}, apps {g.Nodes.Count(n => n.Kind == NodeKind.App)}, in-solution {g.Nodes.Count(n => n.Kind == NodeKind.InSolution)})  references: {g.Edges.Count}");
+        w.WriteLine($"Nodes: {g.Nodes.Count}  (packages {g.Nodes.Count(n => n.Kind == NodeKind.Package)}, apps {g.Nodes.Count(n => n.Kind == NodeKind.App)}, in-solution {g.Nodes.Count(n => n.Kind == NodeKind.InSolutionLibrary)})  references: {g.Edges.Count}");
         w.WriteLine();
         var table = new TextTable("Project", "Kind", "Version", "Package id", "Target", "Repo", "Uses", "Used by", "Notes");
         // Sorts by the enum's declared order of NodeKind first, then by id ignoring case.
         foreach (var n in g.Nodes.OrderBy(n => n.Kind).ThenBy(n => n.Id, StringComparer.OrdinalIgnoreCase))
         {
             var notes = new List<string>();
-            if (n.VersionState != VersionState.None) notes.Add(n.VersionState == VersionState.Missing ? "no version" : "placeholder version");
+            if (n.VersionState != VersionState.Ok) notes.Add(n.VersionState == VersionState.Missing ? "no version" : "placeholder version");
             if (n.VersionConditional) notes.Add("conditional version");
-            // DifferentVersionsByKind is left out of the notes. Distinct keeps one entry per flag
-            // code when a node has several flags with the same code.
-            notes.AddRange(n.Flags.Where(f => f.Code != FlagCode.DifferentVersionsByKind).Select(f => f.Code.ToString()).Distinct());
+            // NoVersion is left out of the notes, as "no version" above already says it. Distinct keeps
+            // one entry per flag code when a node has several flags with the same code.
+            notes.AddRange(n.Flags.Where(f => f.Code != FlagCode.NoVersion).Select(f => f.Code.ToString()).Distinct());
             table.Add(
                 n.Id, KindText(n.Kind), n.Version ?? "-", n.PackageId ?? "", n.TargetFramework ?? "",
                 n.Repo, g.DependenciesOf(n.Id).Select(e => e.To).Distinct(StringComparer.OrdinalIgnoreCase).Count().ToString(),
@@ -299,7 +372,7 @@ public static class CliApp
             // Step 1 is always the changed project itself. Checklist entries are numbered from 2,
             // in the publish order they come in.
             int n = 1;
-            w.WriteLine($"  {n++}. {r.Target.Id}: {(r.Target.Kind == NodeKind.NugetPackage ? "set the new version and publish to the feed" : "make the change and release")}");
+            w.WriteLine($"  {n++}. {r.Target.Id}: {(r.Target.Kind == NodeKind.Package ? "set the new version and publish to the feed" : "make the change and release")}");
             foreach (var s in r.Checklist)
             {
                 var parts = new List<string>();
@@ -446,7 +519,7 @@ public static class CliApp
                 if (!Licensing.AppLicense.IsValidEmail(args[0]))
                     throw new UsageException("That does not look like an email address.");
                 var trial = Licensing.AppLicense.StartTrialAsync(args[0]).GetAwaiter().GetResult();
-                return Finish(trial.Ok, "Trial started.", trial.Message, stdout, stderr);
+                return Finish(trial.ok, "Trial started.", trial.error, stdout, stderr);
 
             case "import":
                 {
@@ -544,7 +617,7 @@ public static class CliApp
 
         foreach (var note in report.Notes) w.WriteLine("> " + note);
         if (report.Notes.Count > 0) w.WriteLine();
-        var sections = new (NodeKind kind, string title)[] { (NodeKind.NugetPackage, "NuGet packages"), (NodeKind.App, "Apps and services") };
+        var sections = new (NodeKind kind, string title)[] { (NodeKind.Package, "NuGet packages"), (NodeKind.App, "Apps and services") };
         foreach (var (kind, title) in sections)
         {
             var kindProjects = report.Projects.Where(p => p.Kind == kind).ToList();

@@ -40,7 +40,7 @@ internal sealed class FleetGraphControl : ScrollableControl, IThemed
 
     /// <summary>DPI factor. Every interaction hit-tests through the boxes recorded while drawing,
     /// so scaling never splits them.</summary>
-    float S => DeviceDpi / 96f;
+    float S => Native.Dpi.Scale;
     Font Head => _head ??= new Font(Font, FontStyle.Bold);
     public FleetLayoutResult? Fleet => _layout;
 
@@ -136,7 +136,7 @@ internal sealed class FleetGraphControl : ScrollableControl, IThemed
     protected override void OnDpiChangedAfterParent(EventArgs e)
     {
         base.OnDpiChangedAfterParent(e);
-        // Metrics depend on DeviceDpi, so the scroll extent is recomputed after a DPI change.
+        // Metrics depend on the DPI, so the scroll extent is recomputed after a DPI change.
         UpdateScroll(); Invalidate();
     }
 
@@ -237,33 +237,33 @@ internal sealed class FleetGraphControl : ScrollableControl, IThemed
     void DrawNode(Graphics g, FleetNode n, Rectangle r, Dims m, ThemePalette p)
     {
         var role = _highlight.RoleOf(n.Id);
-        var radius = n.Kind == NodeKind.External ? 9f * S : n.Kind == NodeKind.Project ? 3f * S : 5f * S;
+        var radius = n.Kind == NodeKind.Package ? 9f * S : n.Kind == NodeKind.App ? 3f * S : 5f * S;
         var (fill, stroke, strokeW) = role switch
         {
-            FleetRole.Selected => (p.SelBg, p.Sel, 2f),
+            FleetRole.Changed => (p.SelBg, p.Sel, 2f),
             FleetRole.Direct => (p.DirectBg, p.Direct, 1.6f),
             FleetRole.Cascade => (p.CascadeBg, p.Cascade, 1.4f),
             _ => (p.Panel,
-                n.Marks.HasS ? p.SecretS : n.Marks.HasF ? p.SecretFOutline : n.Kind == NodeKind.External ? p.Ok : p.Line,
+                n.Marks.HasS ? p.SecretS : n.Marks.HasF ? p.SecretFOutline : n.Kind == NodeKind.Package ? p.Ok : p.Line,
                 n.Marks.Any ? 1.5f : 1f),
         };
         var ink = p.Ink;
         // Unrelated boxes recede, marks included.
-        if (role == FleetRole.Dim)
+        if (role == FleetRole.Dimmed)
         {
             fill = ThemeManager.Mix(fill, p.Panel, p.Dim);
             stroke = ThemeManager.Mix(stroke, p.Panel, p.Dim);
             ink = ThemeManager.Mix(ink, p.Panel, p.Dim);
         }
         // Hover lightens the outline only on boxes that are not dimmed.
-        if (string.Equals(_hover, n.Id, StringComparison.OrdinalIgnoreCase) && role != FleetRole.Dim)
+        if (string.Equals(_hover, n.Id, StringComparison.OrdinalIgnoreCase) && role != FleetRole.Dimmed)
             stroke = ControlPaint.Light(stroke, 0.2f);
         // Inset by half a pixel so a one-pixel outline lands on whole pixels inside the recorded
         // box.
         using var path = DrawKit.Round(new RectangleF(r.X + 0.5f, r.Y + 0.5f, r.Width - 1, r.Height - 1), radius);
         using var b = new SolidBrush(fill);
         using var pen = new Pen(stroke, Math.Max(1f, strokeW * S)) { LineJoin = LineJoin.Round };
-        if (n.Kind == NodeKind.Inspected) pen.DashStyle = DashStyle.Dash;
+        if (n.Kind == NodeKind.InSolutionLibrary) pen.DashStyle = DashStyle.Dash;
         g.FillPath(b, path);
         g.DrawPath(pen, path);
         var marks = n.Marks.Text + (n.VersionProblem ? " ⚠" : "");
@@ -278,7 +278,7 @@ internal sealed class FleetGraphControl : ScrollableControl, IThemed
                 | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
         if (marks.Length > 0)
         {
-            var c = role == FleetRole.Dim ? ink : n.Marks.HasS ? p.Bad : n.Marks.HasF ? p.Warn : p.Muted;
+            var c = role == FleetRole.Dimmed ? ink : n.Marks.HasS ? p.Bad : n.Marks.HasF ? p.Warn : p.Muted;
             TextRenderer.DrawText(g, marks, Font,
                 new Rectangle(r.X + pad + labelW, r.Y, markW + pad, r.Height), c,
                 TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix

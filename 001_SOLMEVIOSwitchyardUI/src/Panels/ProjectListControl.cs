@@ -13,7 +13,7 @@ namespace SOLMEVIO.Switchyard.UI.Panels;
 internal sealed class ProjectListControl : ScrollableControl, IThemed
 {
     /// <summary>DPI scale relative to 96.</summary>
-    private float S { get { return DeviceDpi / 96f; } }
+    private float S { get { return Native.Dpi.Scale; } }
 
     /// <summary>Raised when an id is clicked or reached with the keyboard.</summary>
     public event Action<string>? ProjectPicked;

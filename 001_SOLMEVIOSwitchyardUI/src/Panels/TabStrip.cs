@@ -52,7 +52,7 @@ internal sealed class TabStrip : Control, IThemed
     }
 
     /// <summary>Pixels per device-independent pixel at this window's scale.</summary>
-    private float S => DeviceDpi / 96f;
+    private float S => Dpi.Scale;
 
     /// <summary>
     /// Scales with DPI: 12 at 96 DPI, 18 at 144 DPI.
@@ -203,7 +203,7 @@ internal sealed class TabStrip : Control, IThemed
             if (item.Badge is { } badge)
             {
                 var (ink, paper) = DrawKit.PillColors(badge.Tone, p);
-                DrawKit.Pill(g, item.BadgeRect, badge.Text, Small, ink, paper, badge.Tone == BadgeTone.Neutral ? p.Line : ink);
+                DrawKit.Pill(g, item.BadgeRect, badge.Text, Small, ink, paper, badge.Tone == BadgeTone.Normal ? p.Line : ink);
             }
             if (selected && Focused && ShowFocusCues)
             {

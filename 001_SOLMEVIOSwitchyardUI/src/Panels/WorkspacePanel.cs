@@ -80,7 +80,7 @@ internal sealed class WorkspacePanel : UserControl
             _edges.Columns.Add(new DataGridViewTextBoxColumn
             {
                 HeaderText = header, FillWeight = weight,
-                MinimumWidth = LogicalToDeviceUnits(40), SortMode = DataGridViewColumnSortMode.NotSortable,
+                MinimumWidth = Native.Dpi.Px(40), SortMode = DataGridViewColumnSortMode.NotSortable,
             });
 
         var layout = new TableLayoutPanel
