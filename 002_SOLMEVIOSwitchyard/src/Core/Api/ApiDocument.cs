@@ -12,7 +12,7 @@ public sealed class ApiMember
     public bool Exposed { get; set; } // public/protected surface
     public bool Obsolete { get; set; }
     public bool Documented { get; set; }
-    public string File { get; set; } = "";
+    public string? File { get; set; }
     public int Line { get; set; }
     public string? Summary { get; set; }
     public string? Returns { get; set; }

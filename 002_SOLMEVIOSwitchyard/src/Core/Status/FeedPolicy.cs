@@ -29,14 +29,19 @@ public static class FeedVersions
     public static bool IsComparablePin(string? pin) => ParsedVersion.Parse(pin) != null;
 
     /// <summary>
-    /// The highest version in <paramref name="versions"/> that <paramref name="pin"/> can be compared with;
-    /// the pin itself when there is none.
+    /// The highest version in <paramref name="versions"/> that <paramref name="pin"/> can be compared with: of the
+    /// same numbering (date-style or not), and a release unless the pin is a pre-release itself. The pin itself when
+    /// there is none.
     /// </summary>
     public static string Latest(string pin, IReadOnlyList<string> versions)
     {
+        var own = ParsedVersion.Parse(pin);
+        if (own == null) return pin;
         var latest = pin;
         foreach (var v in versions)
-            if (VersionUtil.Compare(v, latest) > 0) latest = v;
+            if (ParsedVersion.Parse(v) is { } p && p.IsDateStyle == own.IsDateStyle && (p.PreRelease == null || own.PreRelease != null)
+                && VersionUtil.Compare(v, latest) > 0)
+                latest = v;
         return latest;
     }
 

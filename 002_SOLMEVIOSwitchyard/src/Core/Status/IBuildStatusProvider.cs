@@ -8,7 +8,7 @@ public interface IBuildStatusProvider
     /// <summary>
     /// Looks up by build target and branch name.
     /// </summary>
-    Task<BuildRecord> GetLastSuccessfulBuildAsync(BuildTarget target, string branch, CancellationToken ct = default);
+    Task<BuildRecord?> GetLastSuccessfulBuildAsync(BuildTarget target, string branch, CancellationToken ct = default);
     /// <summary>
     /// Looks up the run for one commit, identified by its SHA.
     /// </summary>

@@ -7,7 +7,7 @@ public interface ICredentialStore
     /// <summary>
     /// Returns the stored credential through the Secret type.
     /// </summary>
-    Secret Get();
+    Secret? Get();
     void Set(Secret secret);
     bool Clear();
 }
