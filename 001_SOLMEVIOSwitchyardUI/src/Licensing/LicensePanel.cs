@@ -48,7 +48,7 @@ internal sealed class LicensePanel : UserControl
         // Docked in reverse order of adding, so the parts read top to bottom as listed here.
         Control[] parts =
         [
-            UiKit.Heading("License"), _status,
+            UiKit.Heading("Status"), _status,
             UiKit.Heading("Installed license"), _details,
             UiKit.Heading("Activate a license key"), form,
             UiKit.Heading("Import a license file"),

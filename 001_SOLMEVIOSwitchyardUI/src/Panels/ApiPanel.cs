@@ -45,7 +45,7 @@ internal sealed class ApiPanel : UserControl, IResultPanel
     {
         try
         {
-            _exported.Text = "Wrote one Markdown file per package to " + _session.ExportApiMarkdown();
+            _exported.Text = "Wrote the Markdown API reference to " + _session.ExportApiMarkdown();
         }
         catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
         {

@@ -30,7 +30,7 @@ internal sealed class ImpactPanel : UserControl, IResultPanel
         grid.RowStyles.Add(new RowStyle(SizeType.Percent, 50f));
         grid.RowStyles.Add(new RowStyle(SizeType.Percent, 50f));
         grid.Controls.Add(UiKit.Section("Must update: they reference it directly", _direct), 0, 0);
-        grid.Controls.Add(UiKit.Section("Cascade: affected only through the projects beside", _cascade), 1, 0);
+        grid.Controls.Add(UiKit.Section("Cascade: affected only through those", _cascade), 1, 0);
         grid.Controls.Add(UiKit.Section("Checklist, in publish order", _checklist), 0, 1);
         grid.Controls.Add(UiKit.Section("Not affected", _notAffected), 1, 1);
 
