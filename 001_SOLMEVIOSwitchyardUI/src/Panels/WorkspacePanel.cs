@@ -43,7 +43,6 @@ internal sealed class WorkspacePanel : UserControl
     {
         _model = model;
         Dock = DockStyle.Fill;
-        AutoScroll = true;
 
         TextBox Lines(int rows)
         {
@@ -85,7 +84,8 @@ internal sealed class WorkspacePanel : UserControl
 
         var layout = new TableLayoutPanel
         {
-            Dock = DockStyle.Top, AutoSize = true, ColumnCount = 3, Padding = new Padding(4),
+            // The table scrolls itself: Mono measures a focused field against the table, not the panel around it.
+            Dock = DockStyle.Fill, AutoScroll = true, ColumnCount = 3, Padding = new Padding(4),
         };
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
