@@ -13,10 +13,10 @@ mkdir -p "$STATE"
 cd "$STATE"
 
 if [ ! -f server.crt ]; then
-    openssl req -quiet -x509 -newkey rsa:2048 -nodes -days 825 -subj "/CN=Switchyard stand-in CA" \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj "/CN=Switchyard stand-in CA" \
         -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" \
         -keyout ca.key -out ca.crt
-    openssl req -quiet -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout server.key -out server.csr
+    openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout server.key -out server.csr
     printf '%s\n' "subjectAltName=DNS:localhost,DNS:dev.azure.com,IP:127.0.0.1" "basicConstraints=CA:FALSE" \
         "keyUsage=critical,digitalSignature,keyEncipherment" "extendedKeyUsage=serverAuth" > server.ext
     openssl x509 -req -in server.csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 825 \
