@@ -257,6 +257,8 @@ public sealed class SwitchyardSession
             // The license may have changed while the check ran. If it no longer covers the scan,
             // the report is discarded and this throws.
             RequireResultWithinCap();
+            // A scan that finished meanwhile replaced the result; the report belongs to the old one.
+            if (!ReferenceEquals(scan, Result)) throw new InvalidOperationException("A new scan finished during the status check; check again.");
 
             Status = report;
             ResultsChanged?.Invoke();

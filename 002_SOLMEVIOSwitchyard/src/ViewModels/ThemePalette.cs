@@ -59,7 +59,7 @@ public sealed record ThemePalette
     public Color SecretS { get; init; } = Color.FromArgb(207, 34, 46);
     public Color SecretF { get; init; } = Color.FromArgb(154, 103, 0);
     public Color SecretFOutline { get; init; } = Color.FromArgb(191, 135, 0);
-    /// Color of text drawn ON a light/colored badge fill (BadBg etc.).
+    /// Color of text drawn on the saturated S and F secret badge fills (SecretS, SecretF).
     public Color OnBadge { get; init; } = Color.White;
     /// <summary>
     /// Opacity factor for dimmed elements, between 0 and 1.

@@ -249,7 +249,7 @@ public static class ApiExtractor
                     // with the same name.
                     if (!doc.Params.TryGetValue(p.Identifier.Text, out var ps)) ps = null;
                     AddMember(t, new ApiMember { Kind = "property", Name = p.Identifier.Text, Access = "public", Exposed = t.Exposed,
-                        Signature = $"public {pt} {p.Identifier.Text} {{ get; init; }}", Summary = ps, Documented = ps != null || doc.Inherit,
+                        Signature = $"public {pt} {p.Identifier.Text} {{ get; {(kind == "record struct" && !td.Modifiers.Any(SyntaxKind.ReadOnlyKeyword) ? "set" : "init")}; }}", Summary = ps, Documented = ps != null || doc.Inherit,
                         RecordParam = true, Line = tree.GetLineSpan(p.Span).StartLinePosition.Line + 1 });
                 }
 
@@ -423,7 +423,7 @@ public static class ApiExtractor
 
         private void AddField(ApiType t, FieldDeclarationSyntax fd, SyntaxTree tree)
         {
-            string access = MemberAccess(fd.Modifiers, false); if (access == "private") return;
+            string access = MemberAccess(fd.Modifiers, t.Kind == "interface"); if (access == "private") return;
             var d = ParseDoc(fd);
             bool konst = fd.Modifiers.Any(SyntaxKind.ConstKeyword);
             foreach (var v in fd.Declaration.Variables)
@@ -444,7 +444,7 @@ public static class ApiExtractor
 
         private void AddOperator(ApiType t, OperatorDeclarationSyntax od, SyntaxTree tree)
         {
-            string access = MemberAccess(od.Modifiers, false); if (access == "private") return;
+            string access = MemberAccess(od.Modifiers, t.Kind == "interface"); if (access == "private") return;
             var d = ParseDoc(od);
             var m = new ApiMember { Kind = "operator", Name = "operator " + od.OperatorToken.Text,
                 Signature = Clean($"{access} {string.Join(" ", ModsWithoutAccess(od.Modifiers))} {od.ReturnType} operator {od.OperatorToken.Text}({ParamsText(od.ParameterList)})"),
@@ -455,7 +455,7 @@ public static class ApiExtractor
 
         private void AddConversion(ApiType t, ConversionOperatorDeclarationSyntax cod, SyntaxTree tree)
         {
-            string access = MemberAccess(cod.Modifiers, false); if (access == "private") return;
+            string access = MemberAccess(cod.Modifiers, t.Kind == "interface"); if (access == "private") return;
             var d = ParseDoc(cod);
             var m = new ApiMember { Kind = "operator", Name = $"{cod.ImplicitOrExplicitKeyword.Text} operator {cod.Type}",
                 Signature = Clean($"{access} {string.Join(" ", ModsWithoutAccess(cod.Modifiers))} {cod.ImplicitOrExplicitKeyword.Text} operator {cod.Type}({ParamsText(cod.ParameterList)})"),

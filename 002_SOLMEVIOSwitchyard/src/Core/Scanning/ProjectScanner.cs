@@ -28,10 +28,10 @@ public static class ProjectScanner
                 continue;
             }
             string scanRoot;
-            // Trailing separators are trimmed so relative paths and the chain's stop folder
-            // compare equal however the root was typed; an invalid path becomes a warning instead
-            // of ending the scan.
-            try { scanRoot = Path.GetFullPath(root.Trim()).TrimEnd('\\', '/'); }
+            // Trailing separators are trimmed (a drive root keeps its own) so relative paths and
+            // the chain's stop folder compare equal however the root was typed; an invalid path
+            // becomes a warning instead of ending the scan.
+            try { scanRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root.Trim())); }
             catch (Exception ex) { result.Warnings.Add($"Root '{root}' is not a valid path: {ex.Message}"); continue; }
             if (!Directory.Exists(scanRoot))
             {
@@ -42,7 +42,7 @@ public static class ProjectScanner
             result.RootsScanned++;
             // The folder itself may legitimately contain a project; name it after the folder.
             var rootName = Path.GetFileName(scanRoot);
-            // A drive root such as "C:" has no file name, so the full root path is used as the
+            // A drive root such as "C:\" has no file name, so the full root path is used as the
             // name.
             if (rootName.Length == 0) rootName = scanRoot;
 
