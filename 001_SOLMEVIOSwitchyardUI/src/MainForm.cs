@@ -379,23 +379,25 @@ public sealed class MainForm : Form
     {
         // Committing first lets IsDirty include edits not yet committed from the Workspace panel.
         _workspace.Commit();
-        // Cancels a running scan so closing does not wait on it.
-        if (_session.IsScanning) _cts?.Cancel();
 
         // A Windows shutdown skips the prompt, and unsaved changes are then lost.
-        if (!_session.Editor.IsDirty || e.CloseReason == CloseReason.WindowsShutDown) return;
-
-        var answer = MessageBox.Show(this, "The workspace has unsaved changes. Save them before closing?",
-            UiInfo.Name, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-        if (answer == DialogResult.Cancel)
+        if (_session.Editor.IsDirty && e.CloseReason != CloseReason.WindowsShutDown)
         {
-            e.Cancel = true;
+            var answer = MessageBox.Show(this, "The workspace has unsaved changes. Save them before closing?",
+                UiInfo.Name, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+            if (answer == DialogResult.Cancel)
+            {
+                e.Cancel = true;
+            }
+            else if (answer == DialogResult.Yes && !_workspace.TrySave(out var error))
+            {
+                MessageBox.Show(this, error, UiInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                e.Cancel = true;
+            }
         }
-        else if (answer == DialogResult.Yes && !_workspace.TrySave(out var error))
-        {
-            MessageBox.Show(this, error, UiInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            e.Cancel = true;
-        }
+        // Cancels a running scan so closing does not wait on it; a close called off at the prompt
+        // leaves the scan running.
+        if (_session.IsScanning && !e.Cancel) _cts?.Cancel();
     }
 
     protected override void Dispose(bool disposing)

@@ -163,6 +163,7 @@ internal sealed class FleetGraphControl : ScrollableControl, IThemed
         {
             // Listed drawing failures show a message instead of the exception escaping the paint
             // handler.
+            e.Graphics.ResetTransform();
             TextRenderer.DrawText(e.Graphics, "The graph could not be drawn.", Font,
                 new Point(8, 8), ThemeManager.Palette.Bad);
         }
@@ -323,6 +324,8 @@ internal sealed class FleetGraphControl : ScrollableControl, IThemed
         base.OnMouseLeave(e);
         if (_hover is null) return;
         _hover = null;
+        Cursor = Cursors.Default;
+        _tip.SetToolTip(this, null);
         Invalidate();
     }
 }

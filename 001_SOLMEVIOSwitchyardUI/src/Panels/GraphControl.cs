@@ -117,6 +117,7 @@ internal sealed class GraphControl : ScrollableControl, IThemed
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException
             or OverflowException or System.Runtime.InteropServices.ExternalException)
         {
+            e.Graphics.ResetTransform();
             TextRenderer.DrawText(e.Graphics, "The graph could not be drawn.", Font,
                 new Point(8, 8), ThemeManager.Palette.Bad);
         }
@@ -279,6 +280,8 @@ internal sealed class GraphControl : ScrollableControl, IThemed
         base.OnMouseLeave(e);
         if (_hover is null) return;
         _hover = null;
+        Cursor = Cursors.Default;
+        _tip.SetToolTip(this, null);
         Invalidate();
     }
 }

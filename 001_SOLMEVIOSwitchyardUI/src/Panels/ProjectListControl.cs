@@ -84,7 +84,7 @@ internal sealed class ProjectListControl : ScrollableControl, IThemed
     /// </summary>
     private Font Bold { get { return _bold ?? (_bold = new Font(Font, FontStyle.Bold)); } }
     private Font Small { get { return _small ?? (_small = DrawKit.Smaller(Font, 0.8f)); } }
-    private Font BadgeFont { get { return _badge ?? (_badge = new Font(DrawKit.Smaller(Font, 0.78f), FontStyle.Bold)); } }
+    private Font BadgeFont { get { return _badge ?? (_badge = new Font(Font.FontFamily, Font.Size * 0.78f, FontStyle.Bold, Font.Unit)); } }
 
     /// <summary>One line of ids at this font; the one metric every DPI/zoom piece has to agree on.</summary>
     private int RowH { get { return Font.Height + (int)Math.Round(8 * S); } }

@@ -44,6 +44,8 @@ internal sealed class TabStrip : Control, IThemed
             }
             Relayout();
         };
+        // A removed page may still be listed while the event runs, so the relayout skips it.
+        _tabs.ControlRemoved += (_, e) => Relayout(e.Control);
         foreach (TabPage page in _tabs.TabPages)
         {
             page.TextChanged += (_, _) => Relayout();
@@ -117,7 +119,7 @@ internal sealed class TabStrip : Control, IThemed
     }
 
     /// <summary>Measure the pages and wrap them onto rows that fit the control's width.</summary>
-    private void Relayout()
+    private void Relayout(Control? removed = null)
     {
         _items.Clear();
         // At width 0 this becomes 1, so every tab after the first wraps onto its own row until the
@@ -129,6 +131,7 @@ internal sealed class TabStrip : Control, IThemed
         var gap = (int)Math.Round(6 * S);
         foreach (TabPage page in _tabs.TabPages)
         {
+            if (page == removed) continue;
             // A badge appears only when the page's Tag is a string that is a key in the current
             // badge map.
             var badge = page.Tag is string key && _badges.TryGetValue(key, out var b) ? b : null;
