@@ -28,6 +28,15 @@ public class ScanTests
     }
 
     [Fact]
+    public void A_drive_root_is_scanned_as_itself()
+    {
+        var root = Path.GetPathRoot(Path.GetTempPath())!;
+        // Every folder under it is excluded, so only the root's own files are read.
+        var s = new WorkspaceSettings { Roots = [root], ExcludePatterns = Directory.GetDirectories(root).Select(Path.GetFileName).ToList()! };
+        Assert.Equal(1, Workspace.Load(s).RootsScanned);
+    }
+
+    [Fact]
     public void Build_order_puts_packages_before_their_users_and_reports_the_loop()
     {
         using var fleet = Fleet.Standard();
