@@ -32,7 +32,7 @@ public class ScanTests
     {
         var root = Path.GetPathRoot(Path.GetTempPath())!;
         // Every folder under it is excluded, so only the root's own files are read.
-        var s = new WorkspaceSettings { Roots = [root], ExcludePatterns = Directory.GetDirectories(root).Select(Path.GetFileName).ToList()! };
+        var s = new WorkspaceSettings { Roots = [root], ExcludePatterns = Directory.GetDirectories(root).Select(d => Path.GetFileName(d)).ToList() };
         Assert.Equal(1, Workspace.Load(s).RootsScanned);
     }
 

@@ -38,8 +38,9 @@ public static class BuildOrder
             .ToList();
 
         // Gets every node Included rejected except InSolutionLibrary ones, so those never show up
-        // in either list, and the non-packages that packagesOnly leaves out, whether in a chain or not.
-        var notInChain = graph.Nodes.Where(n => !Included(n) && n.Kind != Graph.NodeKind.InSolutionLibrary && !(packagesOnly && n.Kind != Graph.NodeKind.Package))
+        // in either list. With packagesOnly it stays empty: every package has a tier, and the
+        // other kinds are left out on purpose, not for lack of a chain.
+        var notInChain = graph.Nodes.Where(n => !packagesOnly && !Included(n) && n.Kind != Graph.NodeKind.InSolutionLibrary)
             .OrderBy(n => n.Id, StringComparer.OrdinalIgnoreCase).Select(Graph.NodeRef.From).ToList();
 
         // Cycles are passed through from the graph unchanged and do not depend on packagesOnly.
