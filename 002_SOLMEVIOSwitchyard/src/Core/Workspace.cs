@@ -1,63 +1,66 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using SOLMEVIO.Switchyard.Core.Analysis;
-using SOLMEVIO.Switchyard.Core.Api;
 using SOLMEVIO.Switchyard.Core.Graph;
 using SOLMEVIO.Switchyard.Core.Scanning;
-using SOLMEVIO.Switchyard.Core.Secrets;
-using SOLMEVIO.Switchyard.Core.Status;
+using SOLMEVIO.Switchyard.Core.Settings;
 
 namespace SOLMEVIO.Switchyard.Core;
 
+/// <summary>
+/// A discovered workspace: its settings plus the dependency graph built over
+/// them. Built once, queried through its methods.
+/// </summary>
 public sealed partial class Workspace
 {
     /// <summary>
-    /// The public API surface of the packages, or of one named project.
+    /// Private so a workspace is only made through Load, with settings and graph built together.
     /// </summary>
-    public ApiReport Api(string? project = null)
+    private Workspace(WorkspaceSettings settings, DependencyGraph graph, int rootsScanned)
     {
-        // With no project only package nodes are reported; a named project is reported even when
-        // it is not a package.
-        var nodes = project is null
-            ? Graph.Nodes.Where(n => n.Kind == NodeKind.Package).ToList()
-            : [Resolve(project)];
-        var filter = new PathFilter(Settings.ExcludePatterns);
-
-        var report = new ApiReport();
-        // Sorting by id keeps package order the same across runs regardless of graph order.
-        foreach (var node in nodes.OrderBy(n => n.Id, System.StringComparer.OrdinalIgnoreCase))
-        {
-            var pkg = ApiExtractor.Extract(node, node.Root, filter, Settings.MaxFileBytes);
-            report.Packages.Add(pkg);
-            // Per-package warnings are copied up so callers see every warning in one list.
-            report.Warnings.AddRange(pkg.Warnings);
-        }
-
-        // Totals are summed after the loop so they cover every package added above.
-        report.Totals = ApiStats.Sum(report.Packages.Select(p => p.Stats));
-        return report;
+        Settings = settings;
+        Graph = graph;
+        RootsScanned = rootsScanned;
     }
 
-    /// <summary>One markdown reference per package into <paramref name="dir"/>.</summary>
-    public static List<string> WriteApiMarkdown(ApiReport report, string dir, DateTime? generated = null)
-        => ApiMarkdown.Write(report.Packages, dir, generated ?? DateTime.Now);
+    public WorkspaceSettings Settings { get; }
+    public DependencyGraph Graph { get; }
+    public int RootsScanned { get; }
+
+    public static Workspace Load(WorkspaceSettings settings)
+    {
+        // Scanning works on a clone, so later changes to the caller's settings never reach this
+        // workspace.
+        var resolved = settings.Clone();
+        // The scan runs first because the graph and the root count both come from its result.
+        var scan = ProjectScanner.Scan(resolved);
+        return new Workspace(resolved, GraphBuilder.Build(scan, resolved), scan.RootsScanned);
+    }
+
+    public BuildOrderResult BuildOrder(bool packagesOnly = false) => Analysis.BuildOrder.Compute(Graph, packagesOnly);
+
+    public VersionReport Versions() => VersionAnalyzer.Analyze(Graph);
+
+    public UnusedResult Unused() => UnusedAnalyzer.Analyze(Graph);
+
+    public ImpactResult Impact(string project) => ImpactAnalyzer.Analyze(Graph, Resolve(project));
 
     /// <summary>
-    /// Credentials committed in the workspace's projects, or in one named project.
+    /// Resolve a user query to exactly one node.
+    /// Throws <see cref="ProjectLookupException"/> on no match or ambiguity.
     /// </summary>
-    public SecretReport Secrets(string? project = null)
+    public ProjectNode Resolve(string query)
     {
-        // Unlike the API report, this covers every node, not only packages.
-        IReadOnlyList<ProjectNode> nodes = project is null
-            ? Graph.Nodes
-            : [Resolve(project)];
-        return SecretScanner.Scan(nodes, Settings);
+        var matches = Graph.Find(query);
+        // Exactly one match is required; several matches list their ids so the user can pick the
+        // full id.
+        return matches.Count switch
+        {
+            0 => throw new ProjectLookupException($"No project matches '{query}'."),
+            1 => matches[0],
+            _ => throw new ProjectLookupException($"'{query}' matches several projects: {string.Join(", ", matches.Select(n => n.Id))}. Use the full id."),
+        };
     }
-
-    /// <summary>Status of the projects and packages.</summary>
-    public Task<StatusReport> StatusAsync(StatusChecker checker, StatusRunOptions? options = null, CancellationToken ct = default)
-        => checker.RunAsync(Graph, options, ct);
 }
+
+public sealed class ProjectLookupException(string message) : Exception(message);
