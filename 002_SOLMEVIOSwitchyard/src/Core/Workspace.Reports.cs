@@ -28,7 +28,7 @@ public sealed partial class Workspace
 
         var report = new ApiReport();
         // Sorting by id keeps package order the same across runs regardless of graph order.
-        foreach (var node in nodes.OrderBy(n => n.Id, System.StringComparer.OrdinalIgnoreCase))
+        foreach (var node in nodes.OrderBy(n => n.Id, StringComparer.OrdinalIgnoreCase))
         {
             var pkg = ApiExtractor.Extract(node, node.Root, filter, Settings.MaxFileBytes);
             report.Packages.Add(pkg);

@@ -10,21 +10,21 @@ public static class ImpactAnalyzer
 {
     public static ImpactResult Analyze(DependencyGraph graph, ProjectNode target)
     {
-        var x = target.Id;
+        var targetId = target.Id;
 
         // Direct dependents
         var direct = new HashSet<string>(
-            graph.DependentsOf(x).Select(e => e.From).Where(f => !Eq(f, x)),
+            graph.DependentsOf(targetId).Select(e => e.From).Where(f => !Eq(f, targetId)),
             StringComparer.OrdinalIgnoreCase);
 
         // Transitive dependents (BFS through the reverse edges)
         var all = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // The target is seeded with a null parent so the chain walk for a cascade entry stops once
         // it reaches the target; every other id in the map has a non-null parent.
-        var parent = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase) { [x] = null };
+        var parent = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase) { [targetId] = null };
 
         var q = new Queue<string>();
-        q.Enqueue(x);     
+        q.Enqueue(targetId);     
         while (q.Count > 0)
         {
             var cur = q.Dequeue();
@@ -32,7 +32,7 @@ public static class ImpactAnalyzer
             {
                 // Edges back into the target are skipped so a cycle through it never lists the
                 // target among its own dependents.
-                if (Eq(e.From, x)) continue;
+                if (Eq(e.From, targetId)) continue;
                 // Add returns false for an id already seen, so each project is queued once and the
                 // walk ends even when the graph has cycles.
                 if (all.Add(e.From))
@@ -62,13 +62,13 @@ public static class ImpactAnalyzer
             NodeRef.From(n),
             ActionFor(n),
             graph.DependenciesOf(n.Id)
-                 .Where(e => Eq(e.To, x))
+                 .Where(e => Eq(e.To, targetId))
                  .Select(e => e.Via == DependencyVia.Package
                                   ? (e.Floating ? e.Pin + " (floating)" : e.Pin ?? "(no version)")
                                   : "project ref")
                  .Distinct().ToList(),
-            Path: new[] { n.Id, x },         // [subject .. target]
-            Via: new[] { x },
+            Path: new[] { n.Id, targetId },         // [subject .. target]
+            Via: new[] { targetId },
             Tier: graph.DepthOf(n.Id))).ToList();
 
         var cascadeEntries = Ordered(cascade, graph).Select(n =>
@@ -95,7 +95,7 @@ public static class ImpactAnalyzer
         }).ToList();
 
         // -- Checklist ---------------------------------------------------------------
-        var inSet = new HashSet<string>(all, StringComparer.OrdinalIgnoreCase) { x };
+        var inSet = new HashSet<string>(all, StringComparer.OrdinalIgnoreCase) { targetId };
 
         // The checklist covers direct and indirect dependents alike, in depth order, so each step
         // follows the projects it uses.
@@ -116,7 +116,7 @@ public static class ImpactAnalyzer
 
         // Manual edges touching the target
         var manual = graph.ManualEdges
-                          .Where(m => Refers(graph, m.From, x) || Refers(graph, m.To, x))
+                          .Where(m => Refers(graph, m.From, targetId) || Refers(graph, m.To, targetId))
                           .ToList();
 
         // Advisories
@@ -132,15 +132,14 @@ public static class ImpactAnalyzer
         advisories.AddRange(target.Flags
                                   .Where(f => f.Code is FlagCode.NoVersion)
                                   .Select(f => f.Message));
-        var result = new ImpactResult(
+        return new ImpactResult(
             Target:           NodeRef.From(target),
             Direct:           directEntries,
             Cascade:          cascadeEntries,
             Checklist:        checklist,
             RuntimeLinks:     manual,
-            Unaffected:       graph.Nodes.Count(n => !Eq(n.Id, x) && !all.Contains(n.Id)),
+            Unaffected:       graph.Nodes.Count(n => !Eq(n.Id, targetId) && !all.Contains(n.Id)),
             TargetProblems:   advisories);
-        return result;
     }
     /// <summary>
     /// Packages get republished, in-solution libraries rebuild with their solution, and every other

@@ -11,7 +11,7 @@ public static class UnusedAnalyzer
         List<ProjectNode> packages = graph.Nodes.Where(n => n.Kind == NodeKind.Package).ToList();
         List<ProjectNode> roots = packages.Where(n => graph.DependentsOf(n.Id).Count == 0).ToList();
 
-        HashSet<string> dead = new(roots.Select(n => n.Id), System.StringComparer.OrdinalIgnoreCase);
+        HashSet<string> dead = new(roots.Select(n => n.Id), StringComparer.OrdinalIgnoreCase);
         List<ProjectNode> cascaded = [];
 
         // Repeat full passes until one marks nothing, because a package can be visited before the
@@ -43,14 +43,14 @@ public static class UnusedAnalyzer
         // Dependent ids are deduplicated and sorted ignoring case; roots always get an empty list.
         UnusedEntry ToEntry(ProjectNode n) => new(
             NodeRef.From(n),
-            graph.DependentsOf(n.Id).Select(e => e.From).Distinct(System.StringComparer.OrdinalIgnoreCase).OrderBy(x => x, System.StringComparer.OrdinalIgnoreCase).ToList());
+            graph.DependentsOf(n.Id).Select(e => e.From).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList());
 
         // Stable, deterministic ordering: sort entries by node id, ignoring case. Roots are
         // packages nothing depends on at all; cascaded are packages whose dependents are all
         // unused packages themselves.
-        List<UnusedEntry> roots2 = roots.OrderBy(n => n.Id, System.StringComparer.OrdinalIgnoreCase).Select(ToEntry).ToList();
-        List<UnusedEntry> cascade2 = cascaded.OrderBy(n => n.Id, System.StringComparer.OrdinalIgnoreCase).Select(ToEntry).ToList();
+        List<UnusedEntry> rootEntries = roots.OrderBy(n => n.Id, StringComparer.OrdinalIgnoreCase).Select(ToEntry).ToList();
+        List<UnusedEntry> cascadedEntries = cascaded.OrderBy(n => n.Id, StringComparer.OrdinalIgnoreCase).Select(ToEntry).ToList();
 
-        return new UnusedResult(packages.Count, roots2, cascade2);
+        return new UnusedResult(packages.Count, rootEntries, cascadedEntries);
     }
 }

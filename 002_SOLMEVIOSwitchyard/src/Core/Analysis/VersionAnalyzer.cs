@@ -55,7 +55,7 @@ public static class VersionAnalyzer
                 var key = VersionUtil.Key(p.Pin);
                 // Keeps the highest three-part key seen; pins with no key (date-style or
                 // unparseable) never raise it.
-                if (key is { } k && highestPinned is not { } hp || key is { } k2 && highestPinned is { } hp2 && k2.CompareTo(hp2) > 0)
+                if (key is not null && highestPinned is null || key is { } k && highestPinned is { } hp && k.CompareTo(hp) > 0)
                     highestPinned = key;
                 // A date-style pin gets no key, so it is reported here instead of taking part in
                 // the floor.
@@ -63,8 +63,8 @@ public static class VersionAnalyzer
                     datePinned.Add($"consumer {p.By} pins date-style {p.Pin}");
             }
 
-            if (highestPinned is { } hp3)
-                sources.Add($"highest version pinned by a consumer: {hp3}");
+            if (highestPinned is { } highest)
+                sources.Add($"highest version pinned by a consumer: {highest}");
 
             if (datePinned.Count > 0)
                 Add(node, VersionProblemKind.PinnedDateStyle, string.Join("; ", datePinned));
@@ -98,7 +98,7 @@ public static class VersionAnalyzer
             }
         }
 
-        // 6 — a pin behind what the source file says; needs the version key on both ends of an edge
+        // A pin behind what the source file says; needs the version key on both ends of an edge
         foreach (var edge in graph.Edges)
         {
             // Floating and project edges carry no exact pin to compare.

@@ -109,11 +109,11 @@ public static class GraphBuilder
 
                 // An internal-looking name counts even without a producer, which is what lets the
                 // unresolved case below be reported.
-                bool intentional = internalRule.IsInternal(r.Name)
+                bool isInternal = internalRule.IsInternal(r.Name)
                                    || (settings.ProducedPackagesAreInternal && producer is not null);
 
                 // External packages add no edge, since they say nothing about build order.
-                if (!intentional) continue; // someone else's package
+                if (!isInternal) continue; // someone else's package
 
                 if (producer is not null)
                 {

@@ -182,13 +182,13 @@ public static class ProjectScanner
 
         // For "repoA/src/App/App.csproj" Repo is "repoA"; a project directly in the root gets the
         // root's folder name.
-        var repo = rel.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
+        var segments = rel.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
         return new ScannedProject
         {
             FullPath = file,
             RelativePath = rel,
             Root = root,
-            Repo = repo.Length > 1 ? repo[0] : rootName,
+            Repo = segments.Length > 1 ? segments[0] : rootName,
             Name = Path.GetFileNameWithoutExtension(file),
             Version = version,
             PackageId = packageId?.Value,

@@ -28,8 +28,8 @@ public sealed record AzureDevOpsRemote(string Organization, string Project, stri
         if (!m.Success) return null;
 
         // Segments are percent-decoded, so "My%20Repo" yields "My Repo".
-        static string U(string s) => System.Uri.UnescapeDataString(s);
-        return new AzureDevOpsRemote(U(m.Groups["org"].Value), U(m.Groups["proj"].Value), U(m.Groups["repo"].Value));
+        static string Unescape(string s) => Uri.UnescapeDataString(s);
+        return new AzureDevOpsRemote(Unescape(m.Groups["org"].Value), Unescape(m.Groups["proj"].Value), Unescape(m.Groups["repo"].Value));
     }
 
     /// <summary>Whether <paramref name="url"/> is an https dev.azure.com URL at all.</summary>

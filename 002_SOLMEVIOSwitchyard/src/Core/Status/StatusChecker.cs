@@ -126,12 +126,12 @@ public sealed class StatusChecker : IDisposable
         IPackageFeed? feed = null; string? note = null;
         // A non-null result is the reason the URL is refused; the token is then never sent to that
         // feed.
-        var feedUrl = FeedUrlPolicy.Check(settings.FeedUrl);
+        var feedUrlRefusal = FeedUrlPolicy.Check(settings.FeedUrl);
         if (string.IsNullOrWhiteSpace(settings.FeedUrl))
             note = "feed checks skipped: no feed URL configured (feedUrl in the workspace file or --feed); "
                 + "published versions were not checked.";
-        else if (feedUrl != null)
-            note = "feed checks skipped, the token was not sent: " + feedUrl;
+        else if (feedUrlRefusal != null)
+            note = "feed checks skipped, the token was not sent: " + feedUrlRefusal;
         else
             feed = new NuGetV3Feed(http, new Uri(settings.FeedUrl.Trim()), token);
 
@@ -234,7 +234,7 @@ public sealed class StatusChecker : IDisposable
         string? firstBuildError = null;
         foreach (var node in graph.Nodes)
         {
-            var (dir, name, repoPath) = Locate(node);
+            var (dir, name, _) = Locate(node);
             // The first node met in a folder decides its RepoInfo. Later nodes sharing the folder
             // reuse it, including its name and build.
             if (repos.ContainsKey(dir)) continue;
@@ -266,7 +266,7 @@ public sealed class StatusChecker : IDisposable
                 {
                     r.Build = await _builds.GetLastSuccessfulBuildAsync(
                         new BuildTarget(name, _git.RemoteUrl(dir)),
-                        string.IsNullOrWhiteSpace(_settings.Branch) ? r.Branch! : _settings.Branch.Trim(), ct);
+                        string.IsNullOrWhiteSpace(_settings.Branch) ? r.Branch : _settings.Branch.Trim(), ct);
                 }
                 catch (BuildStatusException e)
                 {
@@ -349,7 +349,7 @@ public sealed class StatusChecker : IDisposable
             // Unpublished is judged only for a package whose version is well formed, so a broken
             // or missing version is never reported as unpublished.
             if (feedChecked && node.Kind == NodeKind.Package && node.VersionState == VersionState.Ok
-                && !string.IsNullOrEmpty(node.Version) && ParsedVersion.Parse(node.Version!) != null
+                && !string.IsNullOrEmpty(node.Version) && ParsedVersion.Parse(node.Version) != null
                 && node.PackageId != null)
             {
                 unpublished = !FeedVersions.IsPublished(node.Version!,
@@ -358,12 +358,12 @@ public sealed class StatusChecker : IDisposable
 
             // Own work outranks stale pins: any count above zero or an unpublished version gives
             // Release; stale pins alone give Update.
-            bool anything = (uncommitted ?? 0) > 0 || (unpushed ?? 0) > 0 || (since ?? 0) > 0 || unpublished;
+            bool ownWork = (uncommitted ?? 0) > 0 || (unpushed ?? 0) > 0 || (since ?? 0) > 0 || unpublished;
             results[node.Id] = new ProjectStatus
             {
                 NodeId = node.Id, Name = node.Name, Repo = node.Repo, Kind = node.Kind,
                 Branch = repo.Branch,
-                State = anything ? StatusState.Release : stale.Count > 0 ? StatusState.Update : StatusState.Ok,
+                State = ownWork ? StatusState.Release : stale.Count > 0 ? StatusState.Update : StatusState.Ok,
                 StaleRefs = stale, Uncommitted = uncommitted, Unpushed = unpushed, Since = since, SinceRef = sinceRef,
                 Unpublished = unpublished, Notes = notesHere
             };
@@ -398,7 +398,7 @@ public sealed class StatusChecker : IDisposable
                 if (s.State != StatusState.Ok) continue;
                 // An excluded upstream never causes waiting, but an excluded project can itself
                 // still become Cascade.
-                var waiting = node.Dependencies.Where(d => d.To != null && results.TryGetValue(d.To!, out var up)
+                var waiting = node.Dependencies.Where(d => d.To != null && results.TryGetValue(d.To, out var up)
                     && PendingNow(up) && !up.Excluded).Select(d => d.To!).Distinct(StringComparer.OrdinalIgnoreCase)
                     .OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList();
                 // States only ever move from Ok to Cascade, so each pass either changes a node or
