@@ -1,3 +1,4 @@
+using SOLMEVIO.Switchyard.Core;
 using SOLMEVIO.Switchyard.Core.Status;
 
 namespace SOLMEVIO.Switchyard.ViewModels;
@@ -62,7 +63,7 @@ public sealed class CredentialService
         { return new CredentialResult(false, "The token could not be stored: " + ex.Message); }
         // Report what will actually be used, not just what was recorded: if AZDO_PAT is already set the pasted
         // token is stored but not consulted, and the person must be told.
-        var env = Environment.GetEnvironmentVariable("AZDO_PAT");
+        var env = Environment.GetEnvironmentVariable(AppInfo.PatEnvironmentVariable);
         // A whitespace-only AZDO_PAT counts as unset.
         return new CredentialResult(true, string.IsNullOrWhiteSpace(env)
             ? "The token is stored in the Windows Credential Manager for this Windows user."
@@ -88,7 +89,7 @@ public sealed class CredentialService
         {
             // A chained store reports the source Resolve picked; any other store reports its own
             // description only while it holds a secret.
-            return Store is ChainedCredentialStore chain ? chain.Resolve().Item2?.Description : Store.Get() is not null ? Store.Description : null;
+            return Store is ChainedCredentialStore chain ? chain.Resolve().source?.Description : Store.Get() is not null ? Store.Description : null;
         }
         catch (System.ComponentModel.Win32Exception) { return null; }
     }

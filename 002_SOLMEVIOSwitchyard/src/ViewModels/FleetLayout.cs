@@ -22,7 +22,7 @@ public static class FleetLayout
 
     /// <summary>
     /// Lay the fleet out. Pure, and identical for the same graph every time: the same picture
-    /// across scans is the whole promise behind the layout story.
+    /// across scans is the whole promise behind the layout.
     /// </summary>
     public static FleetLayoutResult Build(DependencyGraph g, SecretMarks? marks = null)
     {
@@ -32,7 +32,7 @@ public static class FleetLayout
 
         // Packages sit in columns by their depth. Every project that is not a package goes into
         // one column to the right of the deepest package.
-        var maxLib = g.Nodes.Where(n => n.Kind == NodeKind.Package).Select(n => g.DepthOf(n.Id)).DefaultIfEmpty(0).Max();
+        var maxPackageDepth = g.Nodes.Where(n => n.Kind == NodeKind.Package).Select(n => g.DepthOf(n.Id)).DefaultIfEmpty(0).Max();
 
         // A project with no reference to or from another project is set aside rather than drawn
         // as a node with no line to it.
@@ -45,7 +45,7 @@ public static class FleetLayout
 
         // Every non-package kind, in-solution libraries included, shares the one column right of
         // the deepest package; with packages down to depth 2, apps land at tier 3.
-        int TierOf(ProjectNode n) => n.Kind != NodeKind.Package ? maxLib + 1 : g.DepthOf(n.Id);
+        int TierOf(ProjectNode n) => n.Kind != NodeKind.Package ? maxPackageDepth + 1 : g.DepthOf(n.Id);
 
         // Tiers with no drawn node make no group, so column index and tier can differ: tiers 0, 1
         // and 3 become columns 0, 1 and 2.
@@ -80,8 +80,6 @@ public static class FleetLayout
             .ToList();
 
         // Each node is pulled towards the average row of what it depends on, over three sweeps.
-        Func<GraphEdge, double> rowOf = e => row[e.To];
-
         // Three passes is a fixed count, not run to convergence, so the result stays bounded and
         // repeatable.
         for (var pass = 0; pass < 3; pass++)
@@ -95,12 +93,12 @@ public static class FleetLayout
                 {
                     // Dependencies off the canvas have no row and are skipped, as are
                     // self-references, so neither pulls a node.
-                    var weights = g.DependenciesOf(id)
+                    var dependencyRows = g.DependenciesOf(id)
                         .Where(e => row.ContainsKey(e.To) && !Same(e.To, id))
-                        .Select(rowOf).ToList();
+                        .Select(e => row[e.To]).ToList();
                     // A node with nothing to average keeps its current row; one depending on rows
                     // 0 and 3 gets 1.5.
-                    bary[id] = weights.Count == 0 ? row[id] : weights.Average();
+                    bary[id] = dependencyRows.Count == 0 ? row[id] : dependencyRows.Average();
                 }
                 // The case-insensitive id tie-break keeps equal barycenters in a fixed order,
                 // which keeps the layout identical for the same graph.
@@ -121,7 +119,7 @@ public static class FleetLayout
         // Columns are matched to byTier by index, which works only because cols was built from
         // byTier in the same order.
         var columns = byTier.Select((x, i) => new FleetColumn(i, x.Key,
-            x.Key == maxLib + 1 ? AppsTitle : TierTitle(x.Key), cols[i].Count)).ToList();
+            x.Key == maxPackageDepth + 1 ? AppsTitle : TierTitle(x.Key), cols[i].Count)).ToList();
 
         return new FleetLayoutResult
         {

@@ -79,9 +79,7 @@ public static class GraphLayout
         // columns 0,1,2, and depth 3 lands in column 2.
         List<int> tiers = roles.Keys.Select(i => g.DepthOf(i)).Distinct().OrderBy(t => t).ToList();
 
-        static int IndexOf(List<int> t, int d) => t.IndexOf(d);
 
-        Dictionary<string, int> index = new(StringComparer.OrdinalIgnoreCase);
         Dictionary<int, int> rows = new();
         List<LayoutNode> nodes = new();
 
@@ -89,8 +87,7 @@ public static class GraphLayout
         foreach (string id in roles.Keys.OrderBy(i => g.DepthOf(i)).ThenBy(i => i, StringComparer.OrdinalIgnoreCase))
         {
             ProjectNode n = g.Get(id);
-            int col = IndexOf(tiers, g.DepthOf(id));
-            index[id] = col;
+            int col = tiers.IndexOf(g.DepthOf(id));
             // Row is the count of nodes already in this column, so rows are 0-based and follow the
             // id order within the lane.
             rows.TryGetValue(col, out int row);
@@ -112,9 +109,9 @@ public static class GraphLayout
             edges.Add(new LayoutEdge(From: sel.Id, To: d, Project: g.DependenciesOf(sel.Id).Any(e => e.Via == DependencyVia.Project && string.Equals(e.To, d, StringComparison.OrdinalIgnoreCase))));
         }
 
-        foreach (string u in dependents)
+        foreach (string dependent in dependents)
         {
-            edges.Add(new LayoutEdge(From: u, To: sel.Id, Project: g.DependentsOf(sel.Id).Any(e => e.Via == DependencyVia.Project && string.Equals(e.From, u, StringComparison.OrdinalIgnoreCase))));
+            edges.Add(new LayoutEdge(From: dependent, To: sel.Id, Project: g.DependentsOf(sel.Id).Any(e => e.Via == DependencyVia.Project && string.Equals(e.From, dependent, StringComparison.OrdinalIgnoreCase))));
         }
 
         return new GraphLayoutResult

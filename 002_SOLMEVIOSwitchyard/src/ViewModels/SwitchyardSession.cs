@@ -1,4 +1,5 @@
 using SOLMEVIO.Switchyard.Core;
+using SOLMEVIO.Switchyard.Core.Analysis;
 using SOLMEVIO.Switchyard.Core.Licensing;
 using SOLMEVIO.Switchyard.Core.Secrets;
 using SOLMEVIO.Switchyard.Core.Status;
@@ -172,7 +173,7 @@ public sealed class SwitchyardSession
 
     /// <summary>The impact of changing one project, for the dialog. Needs a scan.</summary>
     /// <exception cref="InvalidOperationException">No scan yet.</exception>
-    public Switchyard.Core.Analysis.ImpactResult Impact(string project)
+    public ImpactResult Impact(string project)
         => RequireResultWithinCap().Workspace.Impact(project);
 
     /// <summary>What the current settings will and will not do, as the dialog's information bar.</summary>
@@ -292,7 +293,7 @@ public sealed class SwitchyardSession
         // An empty or blank folder falls back to the workspace output folder. The reports always
         // go into its Api subfolder.
         string dir = Path.Combine(string.IsNullOrWhiteSpace(folder) ? OutputFolder! : folder, "Api");
-        Switchyard.Core.Workspace.WriteApiMarkdown(scan.Api, dir);
+        Workspace.WriteApiMarkdown(scan.Api, dir);
         return dir;
     }
 

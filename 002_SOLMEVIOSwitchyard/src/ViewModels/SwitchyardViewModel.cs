@@ -60,22 +60,22 @@ public static class TabBadges
             // Excluded projects and projects already Ok are left out of the count of repos
             // needing work.
             int needing = status.Projects.Count(p => p.State != StatusState.Ok && !p.Excluded);
-            badges["needs"] = new TabBadge(N(needing), needing > 0 ? BadgeTone.Attention : BadgeTone.Normal);
+            badges[TabKeys.NeedsUpdate] = new TabBadge(N(needing), needing > 0 ? BadgeTone.Attention : BadgeTone.Normal);
         }
 
         int versions = scan.Versions.Problems.Count;
-        badges["versions"] = new TabBadge(N(versions), versions > 0 ? BadgeTone.Attention : BadgeTone.Normal);
+        badges[TabKeys.Versions] = new TabBadge(N(versions), versions > 0 ? BadgeTone.Attention : BadgeTone.Normal);
 
         // Both unused groups add up to one count: packages nothing references, and packages used
         // only by other unused ones.
         int unused = scan.Unused.ReferencedByNothing.Count + scan.Unused.OnlyUsedByUnused.Count;
-        badges["unused"] = new TabBadge(N(unused), unused > 0 ? BadgeTone.Attention : BadgeTone.Normal);
+        badges[TabKeys.Unused] = new TabBadge(N(unused), unused > 0 ? BadgeTone.Attention : BadgeTone.Normal);
 
         // The API badge appears only when coverage has a value, and it turns to Attention below
         // 50%. For example, 0.49 is flagged and 0.5 is not.
         if (scan.Api.Totals.Coverage is { } coverage)
         {
-            badges["api"] = new TabBadge(
+            badges[TabKeys.Api] = new TabBadge(
                 scan.Api.Totals.CoverageText,
                 coverage < 0.5 ? BadgeTone.Attention : BadgeTone.Normal);
         }
@@ -84,13 +84,13 @@ public static class TabBadges
         {
             // Any secret finding marks the tab as Bad. The tab is missing entirely when the
             // secrets scan is off.
-            badges["secrets"] = new TabBadge(N(secrets.Total), secrets.Total > 0 ? BadgeTone.Bad : BadgeTone.Normal);
+            badges[TabKeys.Secrets] = new TabBadge(N(secrets.Total), secrets.Total > 0 ? BadgeTone.Bad : BadgeTone.Normal);
         }
 
         // The order badge appears only when there are cycles, and it is always Bad.
         if (scan.BuildOrder.Cycles.Count > 0)
         {
-            badges["order"] = new TabBadge(N(scan.BuildOrder.Cycles.Count), BadgeTone.Bad);
+            badges[TabKeys.BuildOrder] = new TabBadge(N(scan.BuildOrder.Cycles.Count), BadgeTone.Bad);
         }
 
         return badges;

@@ -41,7 +41,7 @@ public static class UiSettingsStore
             // A missing file or a JSON null both yield defaults rather than null.
             return File.Exists(path)
                 ? System.Text.Json.JsonSerializer.Deserialize<UiSettings>(
-                      File.ReadAllText(path), SOLMEVIO.Switchyard.Core.Json.Options) ?? new UiSettings()
+                      File.ReadAllText(path), Json.Options) ?? new UiSettings()
                 : new UiSettings();
         }
         catch (Exception ex)
@@ -65,7 +65,7 @@ public static class UiSettingsStore
             // Round-trips through Mode, so any odd Theme text is written back normalized to
             // "light" or "dark".
             File.WriteAllText(tmp, System.Text.Json.JsonSerializer.Serialize(
-                new UiSettings { Mode = settings.Mode }, SOLMEVIO.Switchyard.Core.Json.Options));
+                new UiSettings { Mode = settings.Mode }, Json.Options));
             // Write-then-rename keeps a crash mid-write from leaving a truncated settings file; a
             // stale .tmp may remain.
             File.Move(tmp, path, overwrite: true);

@@ -164,14 +164,14 @@ public static class ApiExtractor
         /// </summary>
         private static string Access(SyntaxTokenList mods, string dflt)
         {
-            bool pub = mods.Any(SyntaxKind.PublicKeyword), pro = mods.Any(SyntaxKind.ProtectedKeyword),
-                 @int = mods.Any(SyntaxKind.InternalKeyword), pri = mods.Any(SyntaxKind.PrivateKeyword);
-            if (pri && pro) return "private protected";
-            if (pro && @int) return "protected internal";
-            if (pub) return "public";
-            if (pro) return "protected";
-            if (@int) return "internal";
-            if (pri) return "private";
+            bool isPublic = mods.Any(SyntaxKind.PublicKeyword), isProtected = mods.Any(SyntaxKind.ProtectedKeyword),
+                 isInternal = mods.Any(SyntaxKind.InternalKeyword), isPrivate = mods.Any(SyntaxKind.PrivateKeyword);
+            if (isPrivate && isProtected) return "private protected";
+            if (isProtected && isInternal) return "protected internal";
+            if (isPublic) return "public";
+            if (isProtected) return "protected";
+            if (isInternal) return "internal";
+            if (isPrivate) return "private";
             return dflt;
         }
 
@@ -269,8 +269,8 @@ public static class ApiExtractor
             }
 
             // Enums have already returned above, so every declaration left here is a
-            // TypeDeclarationSyntax. The cast through object only gets past the static type check.
-            foreach (var m in ((TypeDeclarationSyntax)(object)td).Members)
+            // TypeDeclarationSyntax.
+            foreach (var m in ((TypeDeclarationSyntax)td).Members)
             {
                 switch (m)
                 {

@@ -94,7 +94,7 @@ public static class ApiMarkdown
         var sb = new StringBuilder();
         sb.AppendLine(Marker);
         // TrimEnd removes the trailing space left when Version is null.
-        sb.AppendLine(($"# {p.PackageId ?? p.Id} {p.Version}").TrimEnd()).AppendLine();
+        sb.AppendLine($"# {p.PackageId ?? p.Id} {p.Version}".TrimEnd()).AppendLine();
         sb.AppendLine($"Project `{p.Id}` - generated {generated}. [Back to index](README.md)").AppendLine();
         sb.AppendLine($"**Documentation coverage:** {p.Stats.ExposedMethodsDocumented} of {p.Stats.ExposedMethods} exposed methods have an XML doc summary ({p.Stats.CoverageText}). {p.Stats.ExposedTypes} exposed type(s), {p.Stats.ExposedMembers} exposed member(s).").AppendLine();
         if (p.ParseErrors > 0) sb.AppendLine($"> {p.ParseErrors} source parse error(s) were found, so this reference may be incomplete.").AppendLine();

@@ -28,7 +28,7 @@ public static class SecretScanner
     /// Options shared by rules that want case-insensitive matching; the case-sensitive rules such
     /// as the PEM header and the file-read APIs build their own options instead.
     /// </summary>
-    private const RegexOptions Ro = RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant;
+    private const RegexOptions IgnoreCaseOptions = RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant;
 
     /// <summary>Regex timeout; a pathological line must not hang the scan.</summary>
     private static readonly TimeSpan RegexTimeout = TimeSpan.FromSeconds(2);
@@ -36,11 +36,11 @@ public static class SecretScanner
     /// <summary>A quoted <c>name = "value"</c> (or cs <c>{ get; } =></c>) pair. The name side needs to look
     /// like a secret on its own so a random string literal with a word in it does not match.</summary>
     private static readonly Regex NameValue = new(@"(?<name>[A-Za-z0-9_\.]*(?:api[_\-]?key|secret|passw(?:or)?d|pwd|token|private[_\-]?key|encryption[_\-]?(?:id|key)|access[_\-]?key|connection[_\-]?string)[A-Za-z0-9_]*)""?(?:\s*\{\s*get;[^}]*\})?\s*(?:=>|=|:)\s*@?""(?<val>[^""\r\n]{6,})""",
-        RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant, RegexTimeout);
+        IgnoreCaseOptions, RegexTimeout);
 
     /// <summary>A connection string with an inline credential. Covers the common provider spellings.</summary>
     private static readonly Regex ConnPwd = new(@"(?:password|pwd|accountkey|sharedaccesskey|sharedaccesssignature)\s*=\s*(?<val>[^;""'\s{][^;""']*)",
-        RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant, RegexTimeout);
+        IgnoreCaseOptions, RegexTimeout);
 
     /// <summary>A PEM private key block in source. Catching the header catches RSA, EC and OpenSSH alike.</summary>
     private static readonly Regex Pem = new(@"-----BEGIN [A-Z ]*PRIVATE KEY-----", RegexOptions.Compiled | RegexOptions.CultureInvariant, RegexTimeout);
@@ -48,7 +48,7 @@ public static class SecretScanner
     /// <summary>A comment or template line that still names a secret and carries a value (commented-out demo
     /// code is where the leaks live). Runs on comment lines only.</summary>
     private static readonly Regex CommentSecret = new(@"^\s*(?://|/\*|\*|#)\s*.*?(?<name>api\s*key|secret|passw(?:or)?d|token|private\s*key)\s*[:=]\s*(?<val>\S{10,})",
-        RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant, RegexTimeout);
+        IgnoreCaseOptions, RegexTimeout);
 
     /// <summary>A call that reads a file from disk; used to make "this code reads a key file" findings.</summary>
     private static readonly Regex FileRead = new(@"(?<api>File\.ReadAll(?:Text|Bytes|Lines)(?:Async)?|File\.OpenRead|X509Certificate2\(|X509CertificateLoader\.\w+|\.AddUserSecrets|\.AddKeyPerFile)",
@@ -56,7 +56,7 @@ public static class SecretScanner
 
     /// <summary>Words in a nearby string that suggest the file read is key material (a cert, a .pfx, a key path).</summary>
     private static readonly Regex KeyWord = new(@"(?<kw>key|secret|passw|token|cert|\.pem|\.pfx|\.p12|credential)",
-        RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant, RegexTimeout);
+        IgnoreCaseOptions, RegexTimeout);
 
     /// <summary>
     /// Applied only to the matched API name, so a certificate constructor or loader counts as a key
@@ -65,15 +65,15 @@ public static class SecretScanner
     private static readonly Regex X509Api = new(@"X509", RegexOptions.Compiled | RegexOptions.CultureInvariant, RegexTimeout);
 
     /// <summary>A file the source names explicitly, so a read is key material rather than a log file.</summary>
-    private static readonly Regex FileHint = new(@"(file|path|\.pfx|\.p12|\.pem)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant, RegexTimeout);
+    private static readonly Regex FileHint = new(@"(file|path|\.pfx|\.p12|\.pem)", IgnoreCaseOptions, RegexTimeout);
 
     /// <summary>Names that mark a connection string or a password.</summary>
-    private static readonly Regex ConnName = new(@"connection[_\-]?string", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant, RegexTimeout);
+    private static readonly Regex ConnName = new(@"connection[_\-]?string", IgnoreCaseOptions, RegexTimeout);
     /// <summary>
     /// Used only to choose Medium severity for a password-named value that is not random-looking
     /// but still is not a plain word.
     /// </summary>
-    private static readonly Regex PwdName = new(@"passw|pwd", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant, RegexTimeout);
+    private static readonly Regex PwdName = new(@"passw|pwd", IgnoreCaseOptions, RegexTimeout);
 
     /// <summary>A value that is machine-generated-looking: no spaces, digits and mixed-case/punctuation.</summary>
     private static readonly Regex RandomChars = new(@"^[A-Za-z0-9+/=_\-\.~!@#$%^&*]+$", RegexOptions.Compiled | RegexOptions.CultureInvariant, RegexTimeout);
@@ -187,13 +187,13 @@ public static class SecretScanner
             }
             // The size is checked before reading, so an oversized file is never loaded into
             // memory.
-            long fileSpan;
+            long fileLength;
             string[] lines;
-            try { fileSpan = new FileInfo(path).Length; }
+            try { fileLength = new FileInfo(path).Length; }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Skipped(o, warnings, rel, "could not be read (locked or access denied)"); continue; }
             // With MaxFileBytes of 5242880 the message reads "5 MB"; integer division means a cap
             // below 1 MB shows as 0.
-            if (fileSpan > settings.MaxFileBytes) { Skipped(o, warnings, rel, $"is larger than the {settings.MaxFileBytes / 1048576} MB limit (maxFileSizeMb)"); continue; }
+            if (fileLength > settings.MaxFileBytes) { Skipped(o, warnings, rel, $"is larger than the {settings.MaxFileBytes / 1048576} MB limit (maxFileSizeMb)"); continue; }
             try { lines = File.ReadAllLines(path); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Skipped(o, warnings, rel, "could not be read (locked or access denied)"); continue; }
             ScanLines(o, settings, lines, rel, isCode, isCfg);
@@ -404,7 +404,7 @@ public static class SecretScanner
             {
                 // For example, "abc123" repeated to 21 characters has digits and letters, so it is
                 // treated as a token.
-                if (cur is >= 20 && digits > 0 && letters > 0) return true;
+                if (cur >= 20 && digits > 0 && letters > 0) return true;
                 if (cur >= 40) return true;       // a long unbroken token
                 cur = 0; digits = 0; letters = 0;
             }
