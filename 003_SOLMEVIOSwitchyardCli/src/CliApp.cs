@@ -216,7 +216,7 @@ public static class CliApp
         var report = ws.Secrets(o.Project);
         string? md = null;
         if (!o.Json || o.Out != null)
-            md = Core.Secrets.SecretsMarkdown.Write(report, ws.Settings.EffectiveOutputDir, DateTime.Now);
+            md = SecretsMarkdown.Write(report, ws.Settings.EffectiveOutputDir, DateTime.Now);
         if (o.Json)
         {
             w.WriteLine(System.Text.Json.JsonSerializer.Serialize(new { report, warnings = ws.Graph.Warnings, markdown = md }, Core.Json.Options));
@@ -624,8 +624,8 @@ public static class CliApp
             // Release comes first, then update, then every other non-ok state such as cascade.
             // Within each group, ids are sorted ignoring case.
             var attention = kindProjects
-                .Where(p => p.State != Core.Status.StatusState.Ok)
-                .OrderBy(p => p.State == Core.Status.StatusState.Release ? 0 : p.State == Core.Status.StatusState.Update ? 1 : 2).ThenBy(p => p.NodeId, StringComparer.OrdinalIgnoreCase)
+                .Where(p => p.State != StatusState.Ok)
+                .OrderBy(p => p.State == StatusState.Release ? 0 : p.State == StatusState.Update ? 1 : 2).ThenBy(p => p.NodeId, StringComparer.OrdinalIgnoreCase)
                 .ToList();
             w.WriteLine($"{title}: {attention.Count} of {kindProjects.Count} need attention");
             if (attention.Count == 0) { w.WriteLine("  Everything is up to date."); w.WriteLine(); continue; }
@@ -640,8 +640,8 @@ public static class CliApp
         if (report.SuggestFrom.Count > 0) w.WriteLine("Release the packages that need it, starting from: " + string.Join(", ", report.SuggestFrom));
         // Counts projects reported as ok that still carry notes, meaning the check could not
         // compare against a tag or build.
-        int unchecked_ = report.Projects.Count(p => p.Notes.Count > 0 && p.State == Core.Status.StatusState.Ok);
-        if (unchecked_ > 0) w.WriteLine($"{unchecked_} project(s) show 'ok' but could not be fully checked (no tag or build to compare against, or not a git repository): use --json to see the notes.");
+        int notFullyChecked = report.Projects.Count(p => p.Notes.Count > 0 && p.State == StatusState.Ok);
+        if (notFullyChecked > 0) w.WriteLine($"{notFullyChecked} project(s) show 'ok' but could not be fully checked (no tag or build to compare against, or not a git repository): use --json to see the notes.");
     }
 
     /// <summary>
