@@ -107,22 +107,22 @@ public sealed class MainForm : Form
         _resultPanels.AddRange([_projects, _impact, _order, _needs, _versions, _unused, _api, _secrets, _graph]);
         // Kept in a field so a project activated on the Projects tab can switch straight to this
         // page.
-        _impactPage = Page("Impact", "impact", _impact);
+        _impactPage = Page("Impact", TabKeys.Impact, _impact);
 
         // The License page must stay last: the licence-limit handler in ScanAsync selects it as
         // TabCount - 1.
         _tabs.TabPages.AddRange([
-            Page("Workspace", "workspace", _workspace),
-            Page("Projects", "projects", _projects),
+            Page("Workspace", TabKeys.Workspace, _workspace),
+            Page("Projects", TabKeys.Projects, _projects),
             _impactPage,
-            Page("Build order", "order", _order),
-            Page("Needs update", "needs", _needs),
-            Page("Versions", "versions", _versions),
-            Page("Unused", "unused", _unused),
-            Page("API", "api", _api),
-            Page("Secrets", "secrets", _secrets),
-            Page("Graph", "graph", _graph),
-            Page("License", "license", _licensePanel),
+            Page("Build order", TabKeys.BuildOrder, _order),
+            Page("Needs update", TabKeys.NeedsUpdate, _needs),
+            Page("Versions", TabKeys.Versions, _versions),
+            Page("Unused", TabKeys.Unused, _unused),
+            Page("API", TabKeys.Api, _api),
+            Page("Secrets", TabKeys.Secrets, _secrets),
+            Page("Graph", TabKeys.Graph, _graph),
+            Page("License", TabKeys.License, _licensePanel),
         ]);
         _strip = new TabStrip(_tabs);
 

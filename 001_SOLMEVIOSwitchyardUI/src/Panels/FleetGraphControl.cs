@@ -95,11 +95,11 @@ internal sealed class FleetGraphControl : ScrollableControl, IThemed
         // Pixel constants are written for 96 DPI and scaled by S; at 144 DPI a pad of 8 becomes
         // 12.
         var pad = (int)Math.Round(8 * S);
-        var gap = Font.Height * 15;
+        var maxBoxWidth = Font.Height * 15;
         // Box width follows the widest label but is clamped between 8 and 15 font heights; longer
         // labels are cut with an ellipsis when drawn. With a 15 px font, a 400 px label gives 225
         // plus twice the pad.
-        var boxW = Math.Max(Font.Height * 8, Math.Min(widest, gap)) + pad * 2;
+        var boxW = Math.Max(Font.Height * 8, Math.Min(widest, maxBoxWidth)) + pad * 2;
         var boxH = Font.Height + (int)Math.Round(8 * S);
         var rowGap = (int)Math.Round(5 * S);
         // The returned gap is 4 font heights, not the 15 used above as the width cap.

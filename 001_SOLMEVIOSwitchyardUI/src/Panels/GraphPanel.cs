@@ -53,7 +53,7 @@ internal sealed class GraphPanel : UserControl, IResultPanel
         _picker.Selected = id;
         // Only edges that touch the chosen project are counted; edges left out of the layout show
         // up only in the Hidden count.
-        var layout = GraphLayout.Build(r.Graph, id, 30);
+        var layout = GraphLayout.Build(r.Graph, id, GraphLayout.MaxPerSide);
         _graph.SetLayout(layout);
         _summary.Text = $"{id}: references {layout.Edges.Count(e => e.From == id)} project(s), "
                         + $"referenced by {layout.Edges.Count(e => e.To == id)}."

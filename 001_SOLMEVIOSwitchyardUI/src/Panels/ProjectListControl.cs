@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Drawing.Drawing2D;
 using SOLMEVIO.Switchyard.UI.Theming;
 using SOLMEVIO.Switchyard.ViewModels;
 
@@ -82,12 +83,12 @@ internal sealed class ProjectListControl : ScrollableControl, IThemed
     /// Fonts are built lazily from the current Font; OnFontChanged disposes them so the next use
     /// rebuilds them.
     /// </summary>
-    private Font Bold { get { return _bold ?? (_bold = new Font(Font, FontStyle.Bold)); } }
-    private Font Small { get { return _small ?? (_small = DrawKit.Smaller(Font, 0.8f)); } }
-    private Font BadgeFont { get { return _badge ?? (_badge = new Font(Font.FontFamily, Font.Size * 0.78f, FontStyle.Bold, Font.Unit)); } }
+    private Font Bold { get { return _bold ??= new Font(Font, FontStyle.Bold); } }
+    private Font Small { get { return _small ??= DrawKit.Smaller(Font, 0.8f); } }
+    private Font BadgeFont { get { return _badge ??= new Font(Font.FontFamily, Font.Size * 0.78f, FontStyle.Bold, Font.Unit); } }
 
     /// <summary>One line of ids at this font; the one metric every DPI/zoom piece has to agree on.</summary>
-    private int RowH { get { return Font.Height + (int)Math.Round(8 * S); } }
+    private int RowH { get { return Font.Height + Pad; } }
 
     /// <summary>Between groups, the line above the header; the first group is clear against the panel's own top edge.</summary>
     private int HeaderH { get { return Small.Height + (int)Math.Round(18 * S); } }
@@ -174,7 +175,7 @@ internal sealed class ProjectListControl : ScrollableControl, IThemed
         base.OnPaint(e);
         Graphics g = e.Graphics;
         ThemePalette p = ThemeManager.Palette;
-        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        g.SmoothingMode = SmoothingMode.AntiAlias;
         int offset = AutoScrollPosition.Y, w = ClientSize.Width;
 
         if (_rows.Count == 0)
@@ -218,7 +219,7 @@ internal sealed class ProjectListControl : ScrollableControl, IThemed
 
         if (selected || hover)
         {
-            using (System.Drawing.Drawing2D.GraphicsPath path = DrawKit.Round(inner, 5 * S)) using (SolidBrush b = new SolidBrush(selected ? p.SelBg : ThemeManager.Mix(p.Ink, p.Panel, 0.08f))) g.FillPath(b, path);
+            using (GraphicsPath path = DrawKit.Round(inner, 5 * S)) using (SolidBrush b = new SolidBrush(selected ? p.SelBg : ThemeManager.Mix(p.Ink, p.Panel, 0.08f))) g.FillPath(b, path);
         }
 
         // right moves left as each right-aligned piece is placed; the id gets what remains.
@@ -228,19 +229,19 @@ internal sealed class ProjectListControl : ScrollableControl, IThemed
         if (item.Dependents > 0)
         {
             // Invariant culture keeps the count free of culture-specific digit formatting.
-            string ic_string = "← " + item.Dependents.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            int w_ = DrawKit.Measure(ic_string, Small).Width;
-            TextRenderer.DrawText(g, ic_string, Small, new Rectangle(right - w_, inner.Y, w_, inner.Height), p.Muted, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
-            right -= w_ + Pad;
+            string dependentsText = "← " + item.Dependents.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            int dependentsWidth = DrawKit.Measure(dependentsText, Small).Width;
+            TextRenderer.DrawText(g, dependentsText, Small, new Rectangle(right - dependentsWidth, inner.Y, dependentsWidth, inner.Height), p.Muted, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+            right -= dependentsWidth + Pad;
         }
 
         // Room for the badges is reserved before the id is measured, so an ellipsized id still
         // leaves them space.
-        int secretsWidth_ = (item.Marks.HasS ? BadgeSlot() : 0) + (item.Marks.HasF ? BadgeSlot() : 0);
+        int secretsWidth = (item.Marks.HasS ? BadgeSlot() : 0) + (item.Marks.HasF ? BadgeSlot() : 0);
         Font idFont = selected ? Bold : Font;
         // Math.Max(1, ...) keeps the width positive when the control is narrower than the reserved
         // pieces.
-        int idWidth = Math.Min(DrawKit.Measure(item.Id, idFont).Width, Math.Max(1, right - (inner.X + Pad) - secretsWidth_));
+        int idWidth = Math.Min(DrawKit.Measure(item.Id, idFont).Width, Math.Max(1, right - (inner.X + Pad) - secretsWidth));
         TextRenderer.DrawText(g, item.Id, idFont, new Rectangle(inner.X + Pad, inner.Y, idWidth, inner.Height), p.Ink, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
 
         int x = inner.X + Pad + idWidth + (int)Math.Round(5 * S);
@@ -252,11 +253,11 @@ internal sealed class ProjectListControl : ScrollableControl, IThemed
     /// Pill width of "S" plus a 4 * S gap; DrawRow uses it both to reserve space and to step from
     /// one badge to the next.
     /// </summary>
-    private int BadgeSlot() { return DrawKit.PillSize("S", BadgeFont, (int)Math.Round(4 * S), (int)Math.Round(1 * S)).Width + (int)Math.Round(4 * S); }
+    private int BadgeSlot() { return DrawKit.PillSize("S", BadgeFont, (int)Math.Round(4 * S), (int)Math.Round(S)).Width + (int)Math.Round(4 * S); }
 
     private void DrawBadge(Graphics g, string text, Color colour, ThemePalette p, int x, Rectangle inner)
     {
-        Size size = DrawKit.PillSize(text, BadgeFont, (int)Math.Round(4 * S), (int)Math.Round(1 * S));
+        Size size = DrawKit.PillSize(text, BadgeFont, (int)Math.Round(4 * S), (int)Math.Round(S));
         DrawKit.Pill(g, new Rectangle(x, inner.Y + (inner.Height - size.Height) / 2, size.Width, size.Height), text, BadgeFont, p.OnBadge, colour, colour);
     }
 

@@ -15,8 +15,8 @@ namespace SOLMEVIO.Switchyard.UI.Panels;
 internal sealed class TabStrip : Control, IThemed
 {
     private readonly TabControl _tabs;
-    private System.Drawing.Font? _bold;
-    private System.Drawing.Font? _small;
+    private Font? _bold;
+    private Font? _small;
     private IReadOnlyDictionary<string, TabBadge> _badges = new Dictionary<string, TabBadge>();
     private readonly List<Item> _items = new();
     private int _hover = -1;

@@ -15,7 +15,7 @@ internal sealed class TokenDialog : Form
     /// <summary>
     /// The text is masked, and MaxLength caps what a paste can put in the field.
     /// </summary>
-    private readonly TextBox _token = new() { UseSystemPasswordChar = true, Dock = DockStyle.Fill, MaxLength = 1000, Margin = new Padding(0, 6, 0, 6) };
+    private readonly TextBox _token = new() { UseSystemPasswordChar = true, Dock = DockStyle.Fill, MaxLength = CredentialService.MaxLength, Margin = new Padding(0, 6, 0, 6) };
     private readonly Label _status = new() { Dock = DockStyle.Fill, AutoSize = false, TextAlign = ContentAlignment.TopLeft };
     private readonly Button _save = new() { Text = "Save token", AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
     private readonly Button _remove = new() { Text = "Remove stored token", AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
@@ -88,7 +88,7 @@ internal sealed class TokenDialog : Form
 
     private void ShowMessage(CredentialResult result)
     {
-        _status.ForeColor = result.Ok ? SystemColors.ControlText : System.Drawing.Color.DarkRed;
+        _status.ForeColor = result.Ok ? SystemColors.ControlText : Color.DarkRed;
         // The stored-token status is appended after every action, so the user sees the state that
         // resulted.
         _status.Text = result.Message + Environment.NewLine + _credentials.StatusText();

@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.Text;
 
 namespace SOLMEVIO.Switchyard.UI.Panels;

@@ -1,8 +1,3 @@
-using System;
-using System.Drawing;
-using System.IO;
-using System.Linq;
-using System.Windows.Forms;
 using SOLMEVIO.Switchyard.ViewModels;
 
 namespace SOLMEVIO.Switchyard.UI.Panels;
@@ -46,10 +41,9 @@ internal sealed class WorkspacePanel : UserControl
 
         TextBox Lines(int rows)
         {
-            var box = new TextBox { Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical,
+            return new TextBox { Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical,
                                     WordWrap = false, Dock = DockStyle.Fill, MinimumSize = new Size(0, 1),
                                     Tag = rows };
-            return box;
         }
         _file = new TextBox { ReadOnly = true, Dock = DockStyle.Fill };
         _roots = Lines(4);
@@ -162,47 +156,26 @@ internal sealed class WorkspacePanel : UserControl
             Text = "Hover over any label or field to see what it is, what Switchyard uses it for " +
                    "and what happens when it is empty.",
             AutoSize = true, ForeColor = SystemColors.GrayText,
-        }, null, null, null);
+        });
         Row("Workspace file", _file, filePanel, null,
-            "The settings file this tab edits (JSON). Open a different file to switch between " +
-            "setups, for example one per team or product line. Save writes it, Reload throws " +
-            "away unsaved edits and reads it again. The command line tool reads the same file " +
-            "with --settings. It never contains a token or password.");
+            WorkspaceHelp.File);
 
         Row("Root folders", _roots,
             Btn("Add folder...", (_, _) => AddFolder(_roots)),
             "One folder per line. Every subfolder is searched for project files.",
-            "WHERE to look. Switchyard searches every subfolder of each root for project " +
-            "files (*.csproj) and builds the dependency graph from them. A root can be a " +
-            "folder of cloned repositories (such as C:\\Code) or a single repository. " +
-            "Switchyard only reads these folders; it never changes them. At least one " +
-            "existing folder is needed, otherwise a scan finds nothing.");
+            WorkspaceHelp.Roots);
         Row("Internal prefixes", _prefixes, null,
             "A package id that starts with one of these (one per line, for example Contoso.) is an internal package.",
-            "WHICH packages are yours. A package id that starts with one of these " +
-            "(ignoring upper/lower case; one per line) is an internal package: it becomes " +
-            "a box in the graph, the projects that use it show up in Impact and Build " +
-            "order, and the Needs update check compares their version pins with your feed. " +
-            "Example: Contoso. matches Contoso.Core and Contoso.Logging. Third-party " +
-            "packages such as Newtonsoft.Json are ignored on purpose.");
+            WorkspaceHelp.Prefixes);
         Row("Internal package names", _packages, null,
             "Package ids that are internal without matching a prefix.",
-            "Exact package ids to treat as internal when they do not share a prefix, " +
-            "for example an old package called LegacyTools that predates your naming. " +
-            "Leave empty if the prefixes above cover everything.");
+            WorkspaceHelp.Packages);
         Row("", _produced, null,
             "Untick to count only the prefixes and names above.",
-            "When ticked (the default), any package that one of the scanned projects builds " +
-            "(it generates a package or sets a PackageId) counts as internal, even without " +
-            "a matching prefix. Untick it to count only the prefixes and names above: " +
-            "stricter, and useful when you build packages you do not want treated as part " +
-            "of the release train.");
+            WorkspaceHelp.Produced);
         Row("Excluded", _excludes, null,
             "One per line: a folder name, a project file name (*.Tests.csproj) or a path with a slash. * and ? work.",
-            "WHAT to skip while scanning: a folder name (bin, obj), a project file name or " +
-            "pattern (*.Tests.csproj) or a path with a slash. * and ? work. Use it to keep " +
-            "test projects, samples, archives and build output out of the graph, the API " +
-            "pages and the secrets scan. One entry per line.");
+            WorkspaceHelp.Excludes);
         // An initial height of eight text lines; without it the filled panel inside an auto-sized
         // row would collapse.
         var edgesPanel = new Panel { Dock = DockStyle.Fill, Height = Font.Height * 8 };
@@ -210,61 +183,34 @@ internal sealed class WorkspacePanel : UserControl
         Row("Manual edges", edgesPanel, null,
             "Links that are not package references (an HTTP call, a queue ...). " +
             "Shown next to the impact of either end; they never change the build order.",
-            "Links that exist but are not package references: an app calling another app's " +
-            "HTTP API, a shared database, a queue. Fill From and To with project names as " +
-            "the Projects tab shows them, a Kind (for example http, queue, db) and a short " +
-            "note. They are shown next to the Impact result of either end so the link is " +
-            "not forgotten. They never change the build order and never mark anything as " +
-            "needing an update.");
+            WorkspaceHelp.Edges);
         // Set on the grid itself as well as on its panel, because the tooltip of the enclosing
         // panel does not show over the child grid.
-        Hint(_edges, "Links that exist but are not package references: an app calling another app's HTTP API, a shared database, a queue. Fill From and To with project names as the Projects tab shows them, a Kind (for example http, queue, db) and a short note. They are shown next to the Impact result of either end so the link is not forgotten. They never change the build order and never mark anything as needing an update.");
+        Hint(_edges, WorkspaceHelp.Edges);
         Row("Feed URL", _feed, null,
             "The NuGet v3 service index of your package feed. No user name or token in it. Used by Needs update only.",
-            "Your NuGet package feed, as the v3 service index address (ends in /index.json). " +
-            "Used only by the Needs update check: Switchyard asks the feed which versions of " +
-            "your internal packages exist, so it can flag a reference pinned to an older " +
-            "version and a package whose version has not been published yet. Azure " +
-            "Artifacts, GitHub Packages, ProGet, Artifactory and other v3 feeds work. The " +
-            "address must be https. Never put a user name or token in it: the token is " +
-            "stored separately (Needs update tab, Set Azure DevOps token). Leave empty to " +
-            "skip the feed check.");
+            WorkspaceHelp.Feed);
         Row("Azure DevOps organization", _org, null,
             "Used by Needs update to find each project's last successful build. Empty = no build lookups.",
-            "Your Azure DevOps organization: the name in dev.azure.com/<name>. Used only by " +
-            "the Needs update check, to look up the last successful build of each app or " +
-            "package, which tells Switchyard what it was last built from and so how many " +
-            "commits have happened since. Empty = no build lookups, and nothing is sent to " +
-            "Azure DevOps.");
+            WorkspaceHelp.Organization);
         Row("Azure DevOps project", _project, null,
             "Usually empty: the project is read from each repository's git origin.",
-            "Optional. The Azure DevOps project that holds your pipelines. Usually leave it " +
-            "empty: Switchyard reads the project and repository from each repository's git " +
-            "origin address. Fill it only as a fallback when the origin address does not " +
-            "name the project.");
+            WorkspaceHelp.Project);
         Row("Branch", _branch, null,
             "Which branch's last successful build counts as the last release.",
-            "Which branch's last successful build counts as the last release. Empty = the " +
-            "branch each repository currently has checked out. Set it (usually main) when " +
-            "you work on feature branches but release from main.");
+            WorkspaceHelp.Branch);
         Row("Output folder", _output, Btn("Browse...", (_, _) => BrowseOutput()), "Where exported reports go.",
-            "Where exported reports go: the API reference pages and the Secrets report " +
-            "(Markdown), when you click an export button. Empty = your local application " +
-            "data folder (the path shown in grey). Nothing is written until you export.");
+            WorkspaceHelp.Output);
         Row("", _secrets, null,
             "Findings show file, line and rule, never the secret value.",
-            "When ticked, a scan also reads every source and configuration file of each " +
-            "project and looks for hard-coded secrets such as keys, passwords and " +
-            "connection strings. The Secrets tab lists file, line and rule only, never the " +
-            "secret itself. Untick it to read nothing but the project files (faster, and " +
-            "no file contents are looked at).");
-        Row("", _problems, null, null, null);
+            WorkspaceHelp.Secrets);
+        Row("", _problems);
 
         Controls.Add(layout);
 
         // _file is left out: it is read-only and only set from the model path in Fill.
-        foreach (var text in new[] { _roots, _prefixes, _packages, _excludes, _feed, _org, _project, _branch, _output })
-            text.TextChanged += (_, _) => Changed();
+        foreach (var box in new[] { _roots, _prefixes, _packages, _excludes, _feed, _org, _project, _branch, _output })
+            box.TextChanged += (_, _) => Changed();
         foreach (var box in new[] { _produced, _secrets })
             box.CheckedChanged += (_, _) => Changed();
         // CellValueChanged fires once a cell edit is committed, not per keystroke; adding a row
